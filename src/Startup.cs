@@ -1,0 +1,24 @@
+using System;
+using System.Linq;
+
+namespace PriveVel
+{
+    /// <summary>Start programu: okno albo samotest (--selftest).</summary>
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            // Aplikacja najpierw — statyczne pędzle okna czytają jej zasoby.
+            var app = new App();
+            app.InitializeComponent();
+            if (args.Contains("--selftest"))
+            {
+                string report = SelfTest.Run();
+                Console.Write(report);
+                return report.TrimEnd().EndsWith("WSZYSTKO OK") ? 0 : 1;
+            }
+            return app.Run(new MainWindow());
+        }
+    }
+}
