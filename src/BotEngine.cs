@@ -6,7 +6,7 @@ namespace PriveVel
     /// Bot: w tle czyta klienta, sprawdza alarmy i naciska skróty klienta (leczenie, mikstury,
     /// wsparcie, zamiany, atak, targeting).
     /// </summary>
-    public sealed class BotEngine : IDisposable
+    public sealed partial class BotEngine : IDisposable
     {
         public Func<DateTime> Now = () => DateTime.UtcNow;
         public Func<ClientWindow, KeyStroke, bool> SendKey;
@@ -36,12 +36,10 @@ namespace PriveVel
         public void Configure(ClientWindow client, GameReader reader, ClientHotkeys hotkeys, Profile profile) { throw new NotImplementedException(); }
         public void SetProfile(Profile profile) { throw new NotImplementedException(); }
         public void SetHotkeys(ClientHotkeys hotkeys) { throw new NotImplementedException(); }
-        public void ClientClosed(Profile profile) { throw new NotImplementedException(); }
         public bool PressOnce(string key) { throw new NotImplementedException(); }
         public void ResetCounters() { throw new NotImplementedException(); }
 
         public void ActForTest(Snapshot s, ClientWindow client, ClientHotkeys hotkeys, Profile profile) { throw new NotImplementedException(); }
-        public void CheckAlarmsForTest(Snapshot s, Profile profile) { throw new NotImplementedException(); }
         public void PollChatKeys(IntPtr foreground, bool escape, bool enter, bool numEnter, bool clientInFront, DateTime now) { throw new NotImplementedException(); }
 
         public void Dispose() { }

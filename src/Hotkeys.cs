@@ -18,10 +18,13 @@ namespace PriveVel
         public bool Live;               // z paska akcji odczytanego z gry
 
         /// <summary>Movement, logout and other client actions the bot must never press.</summary>
-        public bool IsForbidden { get { throw new NotImplementedException(); } }
+        public bool IsForbidden
+        {
+            get { return Kind == ActionKind.Movement || (Kind == ActionKind.ClientAction && Action != "AttackNextTarget"); }
+        }
 
         /// <summary>Whether a rule may pick this action.</summary>
-        public bool Selectable { get { throw new NotImplementedException(); } }
+        public bool Selectable { get { return !IsForbidden; } }
     }
 
     /// <summary>Skróty klienta z jego pliku ustawień (oba tryby czatu) i z paska akcji gry.</summary>
@@ -36,9 +39,16 @@ namespace PriveVel
         public int LiveButtons { get { throw new NotImplementedException(); } }
 
         public static ClientHotkeys Load(string path, out string error) { throw new NotImplementedException(); }
-        public static string IdentOf(HotkeyAction a) { throw new NotImplementedException(); }
+        /// <summary>"spell:&lt;words&gt;", "item:&lt;id&gt;", or "" for client actions and nothing.</summary>
+        public static string IdentOf(HotkeyAction a)
+        {
+            if (a == null) return "";
+            if (!string.IsNullOrEmpty(a.SpellWords)) return "spell:" + a.SpellWords;
+            if (a.ItemId > 0) return "item:" + a.ItemId;
+            return "";
+        }
         public ClientHotkeys WithLive(List<ActionButtonLive> buttons) { throw new NotImplementedException(); }
-        public IEnumerable<HotkeyAction> For(bool chatOn) { throw new NotImplementedException(); }
+        public IEnumerable<HotkeyAction> For(bool chatOn) { return chatOn ? ChatOn : ChatOff; }
         public HotkeyAction Find(string key, bool chatOn) { throw new NotImplementedException(); }
         public HotkeyAction Resolve(string key, bool chatOn) { throw new NotImplementedException(); }
         public int EquipItem(string key, bool chatOn) { throw new NotImplementedException(); }
