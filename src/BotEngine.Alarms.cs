@@ -12,15 +12,15 @@ namespace PriveVel
         public void CheckAlarmsForTest(Snapshot s, Profile profile) { CheckAlarms(s, profile); }
 
         /// <summary>Alarms and death; the loop calls it every frame, before acting.</summary>
-        private void CheckAlarms(Snapshot s, Profile p) { throw new NotImplementedException(); }
+        private void CheckAlarms(Snapshot s, Profile p) { }
 
         /// <summary>
         /// Called by Act every frame (before targeting) while targeting is on: watches where the
         /// target shows up after the engine's own Attack Next presses (self-check, calibration).
         /// </summary>
-        private void WatchTargetField(Snapshot s) { throw new NotImplementedException(); }
+        private void WatchTargetField(Snapshot s) { }
 
         /// <summary>Called by targeting right after it pressed Attack Next.</summary>
-        private void TargetPressed(Snapshot s) { throw new NotImplementedException(); }
+        private void TargetPressed(Snapshot s) { }
     }
 }

@@ -17,30 +17,17 @@ namespace PriveVel
         }
     }
 
-    /// <summary>
-    /// Położenie pól w obiektach klienta (TCreatureStorage, TPlayerData). Wartości domyślne w kodzie,
-    /// nadpisywane plikiem offsetów.
-    /// </summary>
-    public static class Offsets
-    {
-        public static int StorageAttackId = 0x24;
-        public static int StorageFollowId = 0x28;
-        public static int CreatureHp = 0xE4;
-        public static int TargetObj = 0;        // 0 = TCreatureStorage, 1 = TPlayerData
-        public static int TargetIsPtr = 0;      // 1 = pole trzyma adres stworzenia, nie id
-
-        public static void LoadOverrides(string path) { throw new NotImplementedException(); }
-    }
-
     /// <summary>Czyta pamięć klienta: postać, stworzenia, cel, ekwipunek i pasek akcji.</summary>
     public sealed class GameReader : IDisposable
     {
         public static GameReader Attach(int pid, out string error) { throw new NotImplementedException(); }
-        public static void SwapTargetFields(string offsetsFile) { throw new NotImplementedException(); }
 
         public Snapshot Read() { throw new NotImplementedException(); }
         public List<ActionButtonLive> ReadActionBar() { throw new NotImplementedException(); }
 
         public void Dispose() { }
+
+        /// <summary>Swaps the attack and follow fields and toggles the ZamianaCelFollow=1 marker in the file.</summary>
+        public static void SwapTargetFields(string offsetsFile) { throw new NotImplementedException(); }
     }
 }
