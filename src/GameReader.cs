@@ -28,6 +28,17 @@ namespace PriveVel
         public void Dispose() { }
 
         /// <summary>Swaps the attack and follow fields and toggles the ZamianaCelFollow=1 marker in the file.</summary>
-        public static void SwapTargetFields(string offsetsFile) { throw new NotImplementedException(); }
+        public static void SwapTargetFields(string offsetsFile)
+        {
+            int a = Offsets.StorageAttackId;
+            Offsets.StorageAttackId = Offsets.StorageFollowId;
+            Offsets.StorageFollowId = a;
+            // Znacznik przełącza się: jest -> usuń, nie ma -> dopisz; ręczne linie zostają.
+            List<string> lines = System.IO.File.Exists(offsetsFile) ? new List<string>(System.IO.File.ReadAllLines(offsetsFile)) : new List<string>();
+            string name, value;
+            int removed = lines.RemoveAll(l => Offsets.Split(l, out name, out value) && name + "=" + value == Offsets.SwapMarker);
+            if (removed == 0) lines.Add(Offsets.SwapMarker);
+            System.IO.File.WriteAllLines(offsetsFile, lines);
+        }
     }
 }
