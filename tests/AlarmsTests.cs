@@ -163,5 +163,61 @@ namespace PriveVel.Tests
                 File.Delete(f);
             }
         }
+    
+        [Theory]
+        [InlineData(0, 0x30, false, "TCreatureStorage+0x30 (ID)")]
+        [InlineData(1, 0x58, true, "TPlayerData+0x58 (adres)")]
+        public void Calibration_FindsAdoptsAndSavesTheField(int obj, int offset, bool isPtr, string field)
+        {
+            int attack = Offsets.StorageAttackId, tobj = Offsets.TargetObj, ptr = Offsets.TargetIsPtr;
+            string f = Path.Combine(Path.GetTempPath(), "privevel_cal_" + Guid.NewGuid().ToString("N") + ".txt");
+            try
+            {
+                File.WriteAllText(f, "CreatureHp=0xE8\n");
+                CreatureInfo[] mons = { Kit.Mon(0x50000001, "Dragon", 1, 0), Kit.Mon(0x50000002, "Dragon", 0, 1), Kit.Mon(0x50000003, "Dragon", -1, 0) };
+                for (int i = 0; i < 3; i++) mons[i].Address = 0x7000000UL + (ulong)i * 0x1000UL;
+                int cur = -1, after = 0;
+                BotEngine e = new BotEngine { OffsetsFile = f, CalibrationAdopts = true };
+                e.Now = () => _t;
+                // Attack Next moves the fake target to the next monster.
+                e.SendKey = (c, k) =>
+                {
+                    if (k.Vk == System.Windows.Forms.Keys.Space) { cur = (cur + 1) % 3; if (e.CalibratedTargetField != null) after++; }
+                    return true;
+                };
+                Profile p = Kit.FakeProfile();
+                p.Heal.Clear(); p.Potions.Clear(); p.Support.Clear(); p.Attack.Clear();
+                for (int ms = 0; ms < 30000; ms += 40)
+                {
+                    Snapshot s = Kit.Snap(100, 100, PlayerStates.Haste, 0, mons);
+                    s.StorageRaw = new byte[512];
+                    s.PlayerRaw = new byte[512];
+                    if (cur >= 0)
+                        (isPtr ? BitConverter.GetBytes(mons[cur].Address) : BitConverter.GetBytes(mons[cur].Id)).CopyTo(obj == 0 ? s.StorageRaw : s.PlayerRaw, offset);
+                    // The engine sees the target only through the current Offsets.
+                    byte[] read = Offsets.TargetObj == 0 ? s.StorageRaw : s.PlayerRaw;
+                    ulong q = BitConverter.ToUInt64(read, Offsets.StorageAttackId);
+                    s.AttackId = Offsets.TargetIsPtr == 1 ? mons.FirstOrDefault(m => m.Address == q)?.Id ?? 0 : (uint)q;
+                    e.ActForTest(s, new ClientWindow { Hwnd = (IntPtr)1 }, Kit.FakeHotkeys(), p);
+                    _t = _t.AddMilliseconds(40);
+                }
+                Assert.Equal(field, e.CalibratedTargetField);
+                Assert.True(after <= 1, after + " presses after calibration");
+                Assert.True(e.TargetFieldConfirmed);
+                Assert.Equal(new[] { obj, offset, isPtr ? 1 : 0 }, new[] { Offsets.TargetObj, Offsets.StorageAttackId, Offsets.TargetIsPtr });
+                string text = File.ReadAllText(f);
+                Assert.Contains("CreatureHp=0xE8", text);
+                Assert.Contains("StorageAttackId=0x" + offset.ToString("X"), text);
+                // The saved file loads back.
+                Offsets.StorageAttackId = attack; Offsets.TargetObj = tobj; Offsets.TargetIsPtr = ptr;
+                Offsets.LoadOverrides(f);
+                Assert.Equal(new[] { obj, offset, isPtr ? 1 : 0 }, new[] { Offsets.TargetObj, Offsets.StorageAttackId, Offsets.TargetIsPtr });
+            }
+            finally
+            {
+                Offsets.StorageAttackId = attack; Offsets.TargetObj = tobj; Offsets.TargetIsPtr = ptr;
+                File.Delete(f);
+            }
+        }
     }
 }
