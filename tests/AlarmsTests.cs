@@ -4,9 +4,6 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Offsets are process-wide statics: no test class may run beside the offset-touching tests here.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace PriveVel.Tests
 {
     public class AlarmsTests
