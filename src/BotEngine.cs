@@ -62,6 +62,18 @@ namespace PriveVel
         private volatile bool _forgetRefusals;     // nowe ustawienia: odmowy znowu trafiają do dziennika
         private readonly Dictionary<string, PotionState> _potion = new Dictionary<string, PotionState>(StringComparer.OrdinalIgnoreCase);
 
+        private readonly SwapState _amuletSwap = new SwapState(), _ringSwap = new SwapState();
+        private int _targetTries, _targetUnseen;    // naciśnięcia Attack Next bez skutku / bez celu w pamięci
+        private DateTime _targetNext;
+
+        /// <summary>Tries of one amulet or ring swap.</summary>
+        private sealed class SwapState
+        {
+            public string Key;
+            public int Tries;
+            public DateTime Next;
+        }
+
         /// <summary>Whether a potion still raises its stat.</summary>
         private sealed class PotionState
         {
@@ -97,8 +109,17 @@ namespace PriveVel
             _forgetRefusals = true;
         }
 
-        public void SetProfile(Profile profile) { lock (_sync) _profile = profile; _forgetRefusals = true; }
-        public void SetHotkeys(ClientHotkeys hotkeys) { lock (_sync) _hotkeys = hotkeys; _forgetRefusals = true; }
+        public void SetProfile(Profile profile)
+        {
+            lock (_sync) { _profile = profile; }
+            _forgetRefusals = true;
+        }
+
+        public void SetHotkeys(ClientHotkeys hotkeys)
+        {
+            lock (_sync) { _hotkeys = hotkeys; }
+            _forgetRefusals = true;
+        }
 
         /// <summary>One press through the key gate, for the settings' test buttons; the reason of a failure goes to the log.</summary>
         public bool PressOnce(string key)
@@ -205,8 +226,13 @@ namespace PriveVel
             if (_forgetRefusals) { _forgetRefusals = false; _refusedLogged.Clear(); }
             WatchPotions(s);
 
+            bool pz = (s.States & PlayerStates.ProtectionZone) != 0;
             if (p.RunHeal && !HealSelf(s, p)) HealFriends(s, p);
             if (p.RunPotions) DrinkPotions(s, p);
+            if (p.RunSupport) CastSupport(s, p, pz);
+            if (p.RunSwap) { SwapItem(s, p.AmuletSwap, 2, _amuletSwap); SwapItem(s, p.RingSwap, 9, _ringSwap); }
+            if (p.RunAttack && !pz) AttackRotation(s, p);
+            if (p.Targeting.Enabled) SelectTarget(s, p.Targeting, pz);
         }
 
         /// <summary>Which of the client's hotkey tables is in use: the profile's choice, or on "auto" the client's.</summary>
@@ -387,6 +413,152 @@ namespace PriveVel
         private static int Stat(Snapshot s, bool mana, bool percent)
         {
             return mana ? (percent ? s.ManaPercent : s.Mana) : (percent ? s.HpPercent : s.Hp);
+        }
+
+        // ---------- wsparcie i buffy ----------
+
+        /// <summary>
+        /// The first support slot or buff whose trigger holds and whose spell is ready (one per
+        /// frame); buffs need their monsters on screen; NotInPz rules wait in a protection zone.
+        /// </summary>
+        private void CastSupport(Snapshot s, Profile p, bool pz)
+        {
+            int monsters = Monsters(s, int.MaxValue).Count;
+            foreach (SupportRule r in p.SupportInOrder())
+            {
+                if (r == null || !r.Enabled || !HasKey(r.Key) || (pz && r.NotInPz) || monsters < r.MinMonsters || !Triggered(r, s)) continue;
+                if (Refused(r.Key)) continue;
+                SpellInfo sp = SpellAt(r.Key);
+                string group = GroupOf(sp);
+                int ownMs = Math.Max(MinHealMs, Math.Max(r.Seconds * 1000, KnownMs(r.Key, sp)));
+                if (Cast(r.Key, s, sp, group, group == null ? 0 : sp.GroupLockMs, ownMs)) { CountSupport++; return; }
+            }
+        }
+
+        private static bool Triggered(SupportRule r, Snapshot s)
+        {
+            switch (r.Trigger)
+            {
+                case "Paraliż": return (s.States & PlayerStates.Paralyze) != 0;
+                case "Brak haste": return (s.States & PlayerStates.Haste) == 0;
+                case "Brak pierścienia": return s.InventoryKnown && !s.Slots[9];
+                case "Brak amuletu": return s.InventoryKnown && !s.Slots[2];
+                case "Zatrucie": return (s.States & PlayerStates.Poison) != 0;
+                case "Co X sekund": return true;
+                default: return false;
+            }
+        }
+
+        /// <summary>The spell's lock group, or null when the spell is unknown or has none.</summary>
+        private static string GroupOf(SpellInfo sp)
+        {
+            return sp == null || string.IsNullOrEmpty(sp.Group) || sp.Group == "none" ? null : sp.Group;
+        }
+
+        // ---------- zamiana amuletu i pierścienia ----------
+
+        /// <summary>
+        /// Below LowBelow% the low-HP item, above HighAbove% the other, nothing in between; an
+        /// unidentified item in the slot is left alone; 3 tries without the item showing up, then
+        /// a 30 s pause.
+        /// </summary>
+        private void SwapItem(Snapshot s, SwapRule r, int slot, SwapState st)
+        {
+            if (r == null || !r.Enabled || !s.InventoryKnown) return;
+            string key = s.HpPercent < r.LowBelow ? r.LowKey : s.HpPercent > r.HighAbove ? r.HighKey : null;
+            if (!HasKey(key)) return;
+            int want = _hk.EquipItem(key, _chatOn);
+            int worn = s.Slots[slot] ? s.SlotItem[slot] : 0;
+            if (want == 0 || (s.Slots[slot] && worn == 0)) return;
+            if (GameData.SameItem(worn, want)) { st.Tries = 0; return; }
+            if (st.Key != key) { st.Key = key; st.Tries = 0; st.Next = _now; }
+            if (_now < st.Next) return;
+            if (st.Tries >= 3)
+            {
+                st.Tries = 0;
+                st.Next = _now.AddSeconds(30);
+                Say("Zamiana [" + key.Trim() + "]: " + GameData.ItemName(want) + " nie pojawia się w slocie — przerwa 30 s.");
+                return;
+            }
+            if (!Press(key)) return;
+            st.Tries++;
+            st.Next = _now.AddSeconds(1);
+            CountSupport++;
+        }
+
+        // ---------- atak ----------
+
+        /// <summary>
+        /// The first enabled attack, in order, whose conditions hold and whose cooldown, attack
+        /// group lock (and the spell's second lock, e.g. "special") are over.
+        /// </summary>
+        private void AttackRotation(Snapshot s, Profile p)
+        {
+            CreatureInfo target = s.Target;
+            if (target != null && (target.Id == s.Me.Id || target.Z != s.Me.Z)) target = null;
+            foreach (AttackRule r in p.Attack)
+            {
+                if (r == null || !r.Enabled || !HasKey(r.Key)) continue;
+                int range = Math.Max(1, r.Range);
+                if (r.NeedTarget ? target == null || s.Me.DistanceTo(target) > range : Monsters(s, range).Count < Math.Max(1, r.MinMonsters)) continue;
+                if (r.MinTargetHp > 0 && target != null && target.HpPercent < r.MinTargetHp) continue;
+                if (Refused(r.Key)) continue;
+                SpellInfo sp = SpellAt(r.Key);
+                int groupMs = sp != null && sp.GroupLockMs > 0 ? sp.GroupLockMs : 2000;
+                int ownMs = r.CooldownSec > 0 ? r.CooldownSec * 1000 : KnownMs(r.Key, sp);
+                if (Cast(r.Key, s, sp, GroupOf(sp) ?? "attack", groupMs, ownMs)) { CountAttack++; return; }
+            }
+        }
+
+        /// <summary>Monsters on screen within the range of the character.</summary>
+        private static List<CreatureInfo> Monsters(Snapshot s, int range)
+        {
+            return s.OnScreen().Where(c => c.Kind == CreatureKind.Monster && s.Me.DistanceTo(c) <= range).ToList();
+        }
+
+        // ---------- targeting ----------
+
+        /// <summary>
+        /// Presses Attack Next when monsters are in range and there is no target, or to reach a
+        /// priority monster unless the target is weak; never over a player target. 6 presses
+        /// without effect give a 30 s pause, 12 without any target in memory a 5 min pause.
+        /// </summary>
+        private void SelectTarget(Snapshot s, TargetingSettings t, bool pz)
+        {
+            WatchTargetField(s);
+            if (s.AttackId != 0) _targetUnseen = 0;
+            if (pz) return;
+            string key = HasKey(t.AttackNextKey) ? t.AttackNextKey : _hk.KeyForAction("AttackNextTarget", _chatOn);
+            if (!HasKey(key)) return;
+            CreatureInfo target = s.Target;
+            if (target != null && target.Kind == CreatureKind.Player) return;     // PvP: cel gracza zostaje
+            List<CreatureInfo> mons = Monsters(s, t.Range).Where(c => !Listed(t.Ignore, c.Name)).ToList();
+            bool need = target == null ? mons.Count > 0
+                      : !Listed(t.Priority, target.Name) && target.HpPercent >= t.KeepBelowPct && mons.Any(c => Listed(t.Priority, c.Name));
+            if (!need) { _targetTries = 0; return; }
+            if (_now < _targetNext) return;
+            if (_targetUnseen >= 12 || _targetTries >= 6)
+            {
+                bool unseen = _targetUnseen >= 12;
+                _targetNext = _now.AddSeconds(unseen ? 300 : 30);
+                _targetTries = 0;
+                if (unseen) _targetUnseen = 0;
+                Say(unseen ? "Targeting: po 12 naciśnięciach cel nie pojawił się w pamięci — przerwa 5 min (sprawdź pole celu w pliku offsetów)."
+                           : "Targeting: cel się nie łapie — przerwa 30 s.");
+                return;
+            }
+            if (!Press(key)) return;
+            CountTarget++;
+            _targetTries++;
+            _targetUnseen++;
+            _targetNext = _now.AddSeconds(1);
+            TargetPressed(s);
+        }
+
+        /// <summary>Whether the name is on a comma list (case ignored).</summary>
+        private static bool Listed(string list, string name)
+        {
+            return !string.IsNullOrEmpty(name) && (list ?? "").Split(',').Any(x => string.Equals(x.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         // ---------- wysyłanie do okna klienta ----------
