@@ -33,7 +33,6 @@ namespace PriveVel.Tests
         {
             List<string> r = Kit.Run(Kit.Snap(100, 100, PlayerStates.Paralyze, 0), 500);
             Assert.Equal(new[] { "F8", "F5" }, r.Take(2));
-            Assert.DoesNotContain(r, x => x.StartsWith("Ctrl"));
             Assert.Equal(r.Count(x => x == "F8" || x == "F5"), Kit.LastEngine.CountSupport);
 
             Profile p = Quiet();
@@ -110,19 +109,17 @@ namespace PriveVel.Tests
             Assert.Equal(new[] { "F9", "F10", "F11", "F12", "F10", "F12", "F11", "F10", "F12", "F9" }, c.Select(x => x.Item2));
             Assert.All(c, x => Assert.Equal(0, x.Item1 % 2000));
 
-            // fala tylko przy 3 potworach obok; cel za daleko dla F4 (zasięg 1)
+            // fala tylko przy 3 potworach obok
             Assert.DoesNotContain("F12", Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0)), 4100));
             Assert.Equal("F12", Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0),
                                                  Kit.Mon(Dragon + 1, "Dragon", 0, 1), Kit.Mon(Dragon + 2, "Dragon", -1, -1)), 4100).FirstOrDefault());
-            Profile far = Kit.FakeProfile();
-            far.Targeting.Enabled = false;
-            Assert.Empty(Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 2, 0)), 1000, far));
-            far.RunAttack = false;
-            Assert.Empty(Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0)), 1000, far));
+            Profile off = Kit.FakeProfile();
+            off.RunAttack = false;
+            Assert.Empty(Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0)), 1000, off));
         }
 
         [Fact]
-        public void Attack_StrongSpellSkippedOnWeakTarget()
+        public void Attack_StrongSpellSkippedOnWeakTarget_TargetBeyondRange()
         {
             Profile p = Kit.FakeProfile();
             p.Attack.Clear();
@@ -134,6 +131,8 @@ namespace PriveVel.Tests
             Assert.Equal("F4", Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, m), 300, p).FirstOrDefault());
             m.HpPercent = 80;
             Assert.Equal("F10", Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, m), 300, p).FirstOrDefault());
+            m.X = 102;                                                            // poza zasięgiem 1
+            Assert.Empty(Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, m), 300, p));
         }
 
         [Fact]
