@@ -1,0 +1,239 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace PriveVel.Tests
+{
+    public class ProfileTests
+    {
+        private static SpellInfo Sp(string group, int mana, int level, bool target, string group2, params string[] voc)
+        {
+            return new SpellInfo { Group = group, Mana = mana, Level = level, NeedTarget = target, Group2 = group2, Voc = voc, Cooldown = 2000 };
+        }
+
+        /// <summary>Kit.FakeHotkeys with F1..F12 set like SelfTest's SetKey, spells given by hand.</summary>
+        private static ClientHotkeys Bar()
+        {
+            ClientHotkeys h = Kit.FakeHotkeys();
+            void Set(string key, ActionKind kind, string words, SpellInfo s = null, int item = 0, string what = null)
+            {
+                HotkeyAction a = h.ChatOff.First(x => x.Key == key);
+                a.Kind = kind; a.SpellWords = words; a.Spell = s; a.ItemId = item; a.What = what ?? words ?? "";
+                a.UseType = item > 0 ? "UseOnYourself" : null;
+            }
+            Set("F1", ActionKind.Potion, null, null, 266, "health potion");
+            Set("F2", ActionKind.Potion, null, null, 268, "mana potion");
+            Set("F3", ActionKind.HealSpell, "exura gran", Sp("healing", 70, 20, false, "", "druid", "sorcerer"));
+            Set("F4", ActionKind.AttackSpell, "exori tera", Sp("attack", 20, 13, true, "", "druid", "sorcerer"));
+            Set("F5", ActionKind.SupportSpell, "utani gran hur", Sp("support", 100, 20, false, "", "druid", "sorcerer"));
+            Set("F6", ActionKind.AttackSpell, "exori con", Sp("attack", 25, 23, true, "", "paladin"));
+            Set("F7", ActionKind.AttackSpell, "exori max frigo", Sp("attack", 100, 250, true, "special", "druid"));
+            Set("F8", ActionKind.AttackSpell, "exori gran frigo", Sp("attack", 60, 60, true, "special", "druid"));
+            Set("F9", ActionKind.AttackSpell, "exevo frigo hur", Sp("attack", 25, 18, false, "", "druid"));
+            Set("F10", ActionKind.HealSpell, "exana pox", Sp("healing", 30, 10, false, "", "druid"));
+            Set("F11", ActionKind.HealSpell, "exura sio \"Kapibara\"", Sp("healing", 120, 18, false, "", "druid"));
+            Set("F12", ActionKind.HealSpell, "exura", Sp("healing", 20, 8, false, "", "druid", "sorcerer"));
+            h.ChatOff.RemoveAll(x => x.Key == "Shift+F2" || x.Key == "Shift+F4");   // jeden amulet, jeden pierścień
+            return h;
+        }
+
+        [Fact]
+        public void SavedProfileLoadsBacksUpAndIsListedPerServer()
+        {
+            string name = "ProfTest " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string file = Path.Combine(Profile.FolderFor(""), name + ".json");
+            string backups = Path.Combine(Profile.FolderFor(""), "kopie");
+            try
+            {
+                Profile p = Kit.FakeProfile();
+                p.Character = name;
+                p.RunAttack = false;
+                p.AmuletSwap.LowKey = "Shift+F1";
+                Assert.True(p.Save());
+                Assert.Contains(name, Profile.SavedCharacters(""));
+                Assert.DoesNotContain(name, Profile.SavedCharacters("ultra"));
+
+                Profile back = Profile.Load(name, "");
+                Assert.Equal(name, back.Character);
+                Assert.Equal(p.Heal.Select(h => h.Key), back.Heal.Select(h => h.Key));
+                Assert.Equal("Shift+F1", back.AmuletSwap.LowKey);
+                Assert.Equal("atak", back.PausedParts);
+                Assert.Equal("F8", back.Support[0].Key);            // stary wpis „Paraliż” trafia do swojego slotu
+
+                // Ta sama nazwa na ULTRA to osobny, nowy profil; LoadExisting bez pliku daje null.
+                Profile ultra = Profile.Load(name, "ultra");
+                Assert.True(ultra.IsEmpty);
+                Assert.Equal("ultra", ultra.Server);
+                Assert.Null(Profile.LoadExisting(name, "ultra"));
+
+                p.Backup("przed-testem");
+                Assert.Contains(Directory.GetFiles(backups), f => Path.GetFileName(f).StartsWith(name) && f.Contains("przed-testem"));
+
+                File.WriteAllText(file, "{ uszkodzony");
+                Assert.Null(Profile.Load(name, ""));
+                Assert.Null(Profile.LoadExisting(name, ""));
+
+                // Plik, którego nie da się zapisać (w jego miejscu jest folder).
+                File.Delete(file);
+                Directory.CreateDirectory(file);
+                Assert.False(p.Save());
+            }
+            finally
+            {
+                if (Directory.Exists(file)) Directory.Delete(file);
+                if (File.Exists(file)) File.Delete(file);
+                foreach (string f in Directory.GetFiles(backups, name + "*")) File.Delete(f);
+            }
+        }
+
+        [Fact]
+        public void ExportLeavesOutCharacterAndImportRejectsOtherFiles()
+        {
+            Profile p = Kit.FakeProfile();
+            p.Character = "Moj EK";
+            p.Server = "ultra";
+            p.Friends.Add(new FriendHealRule { Name = "Kapibara", Key = "F9" });
+            string json = p.ToExportJson();
+            Assert.DoesNotContain("Moj EK", json);
+            Assert.DoesNotContain("Character", json);
+            Assert.DoesNotContain("ultra", json);
+
+            Profile q = Profile.FromExportJson(json, "Nowy");
+            Assert.Equal("Nowy", q.Character);
+            Assert.Equal("", q.Server);
+            Assert.Equal(p.Heal.Count, q.Heal.Count);
+            Assert.Equal("Kapibara", q.Friends[0].Name);
+            Assert.Equal(new[] { "paralyze", "haste", "ring", "amulet", "poison" }, q.Support.Take(5).Select(s => s.Slot));
+
+            Profile part = Profile.FromExportJson("{\"Buffs\":[null],\"Alarms\":null,\"RingSwap\":null,\"Heal\":[{\"Key\":\"F3\"}]}", "X");
+            Assert.Equal(70, part.Heal.Single().HpBelow);
+            Assert.Empty(part.Buffs);
+            Assert.NotNull(part.Alarms);
+            Assert.NotNull(part.RingSwap);
+            Assert.Equal(5, part.Support.Count);
+
+            foreach (string bad in new[] { "{\"cos\":1}", "nie json", "[1,2]", "null", "\"Heal\"", "{\"Character\":\"A\"}" })
+                Assert.Null(Profile.FromExportJson(bad, "X"));
+        }
+
+        [Fact]
+        public void CloneIsIndependentAndKeepsServer()
+        {
+            Profile p = Kit.FakeProfile();
+            p.Server = "ultra";
+            p.EnsureSupportSlots();
+            Profile c = p.CloneFor("Inna");
+            c.Heal.Clear();
+            c.Support[0].Key = "F1";
+            c.Targeting.Ignore = "Dragon";
+            c.Alarms.LowCap = true;
+            c.RingSwap.LowKey = "Shift+F3";
+            Assert.Equal(("Inna", "ultra"), (c.Character, c.Server));
+            Assert.Equal(3, p.Heal.Count);
+            Assert.Equal("F8", p.Support[0].Key);
+            Assert.Equal("Rat", p.Targeting.Ignore);
+            Assert.False(p.Alarms.LowCap);
+            Assert.Equal("", p.RingSwap.LowKey);
+        }
+
+        [Fact]
+        public void SupportSlotsStandInPlaceAndTrainingIsRemoved()
+        {
+            Profile p = Kit.FakeProfile();   // wpisy bez slotu: F8 Paraliż, F5 Brak haste, Ctrl+L Co X sekund
+            p.Support.Insert(0, new SupportRule { Slot = "amulet", Key = "Shift+F1", Trigger = "Brak amuletu" });
+            p.Support.Add(new SupportRule { Slot = "mana", Key = "F9", Trigger = "Mana powyżej % (trening)" });
+            p.Buffs.Add(new SupportRule { Slot = "buff", Key = "F9", Trigger = "Mana powyżej % (trening)" });
+            p.Buffs.Add(new SupportRule { Slot = "buff", Key = "F11", Trigger = "Co X sekund" });
+
+            Assert.True(p.EnsureSupportSlots());
+            Assert.Equal(new[] { "F8", "F5", "", "Shift+F1", "", "Ctrl+L" }, p.Support.Select(s => s.Key));
+            Assert.Equal(new[] { "paralyze", "haste", "ring", "amulet", "poison", "" }, p.Support.Select(s => s.Slot));
+            Assert.False(p.Support[2].Enabled || p.Support[4].Enabled);
+            Assert.Same(p.Support[1], p.HasteRule);
+            Assert.Same(p.Support[3], p.AmuletRule);
+            Assert.Equal("F11", p.Buffs.Single().Key);
+            Assert.Equal("F11", p.SupportInOrder().Last().Key);
+            Assert.DoesNotContain("Mana powyżej % (trening)", SupportTriggers.All);
+
+            Assert.False(p.EnsureSupportSlots());
+            Assert.Equal(6, p.Support.Count);
+        }
+
+        [Fact]
+        public void KeyRefsWriteThroughToTheirRules()
+        {
+            Profile p = Kit.FakeProfile();
+            p.EnsureSupportSlots();
+            var refs = p.KeyRefs().ToList();
+            // 3 leczenia, 2 mikstury, 2 ataki, 6 wsparcia, targeting, 2 × 2 klawisze zamian
+            Assert.Equal(18, refs.Count);
+            KeyRef heal = refs.First(r => r.Owner == p.Heal[1]);
+            heal.Set("F7");
+            heal.SetIdent("spell:exura vita");
+            Assert.Equal(("F7", "spell:exura vita"), (p.Heal[1].Key, p.Heal[1].Ident));
+            KeyRef high = refs.First(r => r.Owner == p.RingSwap && r.Slot == "high");
+            high.Set("Shift+F4");
+            high.SetIdent("item:3051");
+            Assert.Equal(("Shift+F4", "item:3051", ""), (p.RingSwap.HighKey, p.RingSwap.HighIdent, p.RingSwap.LowIdent));
+            Assert.Contains("pierścienia", high.Label);
+        }
+
+        [Fact]
+        public void AutoSetupBuildsRulesFromTheBar()
+        {
+            Profile p = Kit.FakeProfile();
+            p.Alarms.LowCap = true;
+            p.RingSwap.Enabled = true;
+            p.RingSwap.LowKey = "Shift+F3";
+            Profile.AutoResult r = p.AutoSetup(Bar(), false, 100, 1000, "");
+
+            Assert.Equal("druid", r.Vocation);
+            Assert.Contains(r.Skipped, s => s.Contains("exori con") && s.Contains("paladin"));
+            Assert.Contains(r.Skipped, s => s.Contains("exori max frigo") && s.Contains("250"));
+            Assert.True(p.Alarms.LowCap);
+            Assert.Equal(new[] { "F3", "F12" }, p.Heal.Select(h => h.Key));
+            Assert.True(p.Heal[0].HpBelow < p.Heal[1].HpBelow);
+            Assert.Equal("Kapibara", p.Friends.Single().Name);
+            Assert.Equal(55, p.Potions.Single(x => x.Stat == "Mana").Below);
+            Assert.Equal("F1", p.Potions.Single(x => x.Stat == "HP").Key);
+            // fala (bez celu, 3 potwory), mocne uderzenie, zwykłe
+            Assert.Equal(new[] { "F9", "F8", "F4" }, p.Attack.Select(a => a.Key));
+            Assert.Equal((false, 3), (p.Attack[0].NeedTarget, p.Attack[0].MinMonsters));
+            Assert.Equal(new[] { "F5", "F5", "Shift+F3", "Shift+F1", "F10" }, p.Support.Select(s => s.Key));
+            Assert.False(p.RingRule.Enabled);            // zamiana pierścienia jest włączona
+            Assert.True(p.AmuletRule.Enabled && p.SlotRule("poison").Enabled && p.SlotRule("paralyze").Enabled);
+            Assert.Equal(("Space", "Space", true), (r.TargetKey, p.Targeting.AttackNextKey, p.Targeting.Enabled));
+            Assert.Equal((3, 2, 3, 5), (r.Heal, r.Potions, r.Attack, r.Support));
+            Assert.Equal("item:268", p.Potions.Single(x => x.Stat == "Mana").Ident);
+            Assert.All(p.Attack, a => Assert.StartsWith("spell:", a.Ident));
+            Assert.DoesNotContain(ConfigCheck.Analyze(p, null), w => w.Contains("pierścienia") || w.Contains("nie ma wybranego klawisza"));
+
+            // Profesja z gry wygrywa; rycerz: mikstura many 35%, bez czarów druida.
+            Profile k = Kit.FakeProfile();
+            k.AutoSetup(Bar(), false, 0, 0, "Elite Knight");
+            Assert.Empty(k.Attack);
+            Assert.Equal(35, k.Potions.Single(x => x.Stat == "Mana").Below);
+        }
+
+        [Fact]
+        public void SuggestionsAddOnlyWhatTheProfileLacksAndStayOff()
+        {
+            ClientHotkeys bar = Bar();
+            Profile p = new Profile { Character = "T" };
+            p.Heal.Add(new HealRule { Key = "F3" });                                   // klawisz już użyty
+            p.Attack.Add(new AttackRule { Key = "F2", Ident = "spell:exori tera" });   // czar już w regule
+            int n = p.SuggestFrom(bar, false);
+
+            Assert.Equal(new[] { "F3", "F12" }, p.Heal.Select(h => h.Key));
+            Assert.DoesNotContain(p.Attack, a => a.Key == "F4");
+            Assert.Contains(p.Attack, a => a.Key == "F7");                            // bez filtra poziomu
+            Assert.Equal("F5", p.HasteRule.Key);
+            Assert.False(p.Heal.Skip(1).Any(h => h.Enabled) || p.Attack.Skip(1).Any(a => a.Enabled) ||
+                         p.Potions.Any(x => x.Enabled) || p.Support.Any(s => s.Enabled) || p.Friends.Any(f => f.Enabled));
+            Assert.Equal(12, n);   // F12, sio, mikstura HP (F2 zajęty), 4 ataki, haste+paraliż, pox, pierścień, amulet
+            Assert.Equal(0, p.SuggestFrom(bar, false));
+            Assert.Equal(0, p.SuggestFrom(bar, true));
+        }
+    }
+}
