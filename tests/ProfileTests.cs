@@ -7,33 +7,28 @@ namespace PriveVel.Tests
 {
     public class ProfileTests
     {
-        private static SpellInfo Sp(string group, int mana, int level, bool target, string group2, params string[] voc)
-        {
-            return new SpellInfo { Group = group, Mana = mana, Level = level, NeedTarget = target, Group2 = group2, Voc = voc, Cooldown = 2000 };
-        }
-
-        /// <summary>Kit.FakeHotkeys with F1..F12 set like SelfTest's SetKey, spells given by hand.</summary>
+        /// <summary>Kit.FakeHotkeys with F1..F12 set like SelfTest's SetKey.</summary>
         private static ClientHotkeys Bar()
         {
             ClientHotkeys h = Kit.FakeHotkeys();
-            void Set(string key, ActionKind kind, string words, SpellInfo s = null, int item = 0, string what = null)
+            void Set(string key, ActionKind kind, string words, int item = 0, string what = null)
             {
                 HotkeyAction a = h.ChatOff.First(x => x.Key == key);
-                a.Kind = kind; a.SpellWords = words; a.Spell = s; a.ItemId = item; a.What = what ?? words ?? "";
+                a.Kind = kind; a.SpellWords = words; a.Spell = words != null ? GameData.Spell(words) : null; a.ItemId = item; a.What = what ?? words ?? "";
                 a.UseType = item > 0 ? "UseOnYourself" : null;
             }
-            Set("F1", ActionKind.Potion, null, null, 266, "health potion");
-            Set("F2", ActionKind.Potion, null, null, 268, "mana potion");
-            Set("F3", ActionKind.HealSpell, "exura gran", Sp("healing", 70, 20, false, "", "druid", "sorcerer"));
-            Set("F4", ActionKind.AttackSpell, "exori tera", Sp("attack", 20, 13, true, "", "druid", "sorcerer"));
-            Set("F5", ActionKind.SupportSpell, "utani gran hur", Sp("support", 100, 20, false, "", "druid", "sorcerer"));
-            Set("F6", ActionKind.AttackSpell, "exori con", Sp("attack", 25, 23, true, "", "paladin"));
-            Set("F7", ActionKind.AttackSpell, "exori max frigo", Sp("attack", 100, 250, true, "special", "druid"));
-            Set("F8", ActionKind.AttackSpell, "exori gran frigo", Sp("attack", 60, 60, true, "special", "druid"));
-            Set("F9", ActionKind.AttackSpell, "exevo frigo hur", Sp("attack", 25, 18, false, "", "druid"));
-            Set("F10", ActionKind.HealSpell, "exana pox", Sp("healing", 30, 10, false, "", "druid"));
-            Set("F11", ActionKind.HealSpell, "exura sio \"Kapibara\"", Sp("healing", 120, 18, false, "", "druid"));
-            Set("F12", ActionKind.HealSpell, "exura", Sp("healing", 20, 8, false, "", "druid", "sorcerer"));
+            Set("F1", ActionKind.Potion, null, 266, "health potion");
+            Set("F2", ActionKind.Potion, null, 268, "mana potion");
+            Set("F3", ActionKind.HealSpell, "exura gran");
+            Set("F4", ActionKind.AttackSpell, "exori tera");
+            Set("F5", ActionKind.SupportSpell, "utani gran hur");
+            Set("F6", ActionKind.AttackSpell, "exori con");
+            Set("F7", ActionKind.AttackSpell, "exori max frigo");
+            Set("F8", ActionKind.AttackSpell, "exori gran frigo");
+            Set("F9", ActionKind.AttackSpell, "exevo frigo hur");
+            Set("F10", ActionKind.HealSpell, "exana pox");
+            Set("F11", ActionKind.HealSpell, "exura sio \"Kapibara\"");
+            Set("F12", ActionKind.HealSpell, "exura");
             h.ChatOff.RemoveAll(x => x.Key == "Shift+F2" || x.Key == "Shift+F4");   // jeden amulet, jeden pierścień
             return h;
         }
