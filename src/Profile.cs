@@ -357,25 +357,26 @@ namespace PriveVel
                     added += Fill("poison", a, id, enable);
                 else if (words.StartsWith("utani") && words.EndsWith("hur") || words == "utamo tempo san")
                 { if (mana > hasteMana) { haste = a; hasteMana = mana; } }
-                else if (a.Kind == ActionKind.HealSpell)
+                // Przedmioty tylko „na siebie” (mikstury, leczące runy) albo „na cel” (runy ataku).
+                else if (a.Kind == ActionKind.HealSpell && (words.Length > 0 || a.UseType == "UseOnYourself"))
                     heals.Add((new HealRule { Enabled = enable, Key = a.Key, Ident = id }, mana));
-                else if (a.Kind == ActionKind.Potion)
+                else if (a.Kind == ActionKind.Potion && a.UseType == "UseOnYourself")
                 {
                     bool isMana = item.Contains("mana");
                     Potions.Add(new PotionRule { Enabled = enable, Key = a.Key, Ident = id, Stat = isMana ? "Mana" : "HP",
                                                  Below = isMana ? (mage ? 55 : 35) : 50 });
                     added++;
                 }
-                else if (a.Kind == ActionKind.AttackSpell)
+                else if (a.Kind == ActionKind.AttackSpell && (words.Length > 0 || a.UseType == "UseOnTarget"))
                 {
-                    bool target = words.Length == 0 ? a.UseType == "UseOnTarget" : s == null || s.NeedTarget;
+                    bool target = words.Length == 0 || s == null || s.NeedTarget;
                     // Kolejność: fale (gdy są 3 potwory), mocne uderzenia, reszta; w grupie droższe pierwsze.
                     int order = !target ? 0 : !string.IsNullOrEmpty(s?.Group2) ? 1 : 2;
                     attacks.Add((new AttackRule { Enabled = enable, Key = a.Key, Ident = id, NeedTarget = target,
                         MinMonsters = target ? 1 : 3, Range = target ? 3 : 1,
                         CooldownSec = s != null && s.Cooldown > 0 ? (s.Cooldown + 999) / 1000 : 2 }, order, mana));
                 }
-                else if (a.Kind == ActionKind.SupportSpell)
+                else if (a.Kind == ActionKind.SupportSpell && words.Length > 0)
                 {
                     // Buffy bez znanego czasu działania: wyłączone, gracz włącza sam.
                     Buffs.Add(new SupportRule { Enabled = false, Key = a.Key, Ident = id, Slot = "buff", Trigger = "Co X sekund",

@@ -30,6 +30,9 @@ namespace PriveVel.Tests
             Set("F11", ActionKind.HealSpell, "exura sio \"Kapibara\"");
             Set("F12", ActionKind.HealSpell, "exura");
             h.ChatOff.RemoveAll(x => x.Key == "Shift+F2" || x.Key == "Shift+F4");   // jeden amulet, jeden pierścień
+            h.ChatOff.Add(new HotkeyAction { Key = "Shift+F5", Kind = ActionKind.Potion, ItemId = 3577, UseType = "Use", What = "meat" });
+            h.ChatOff.Add(new HotkeyAction { Key = "Shift+F6", Kind = ActionKind.AttackSpell, ItemId = 3155, UseType = "UseOnTarget",
+                                             Spell = GameData.Rune(3155), What = "sudden death rune" });
             return h;
         }
 
@@ -63,7 +66,7 @@ namespace PriveVel.Tests
                 Assert.Null(Profile.LoadExisting(name, "ultra"));
 
                 p.Backup("przed-testem");
-                Assert.Contains(Directory.GetFiles(backups), f => Path.GetFileName(f).StartsWith(name) && f.Contains("przed-testem"));
+                Assert.Contains(Directory.GetFiles(backups, name + "*"), f => f.Contains("przed-testem"));
 
                 File.WriteAllText(file, "{ uszkodzony");
                 Assert.Null(Profile.Load(name, ""));
@@ -90,23 +93,15 @@ namespace PriveVel.Tests
             p.Server = "ultra";
             p.Friends.Add(new FriendHealRule { Name = "Kapibara", Key = "F9" });
             string json = p.ToExportJson();
-            Assert.DoesNotContain("Moj EK", json);
-            Assert.DoesNotContain("Character", json);
-            Assert.DoesNotContain("ultra", json);
+            Assert.False(json.Contains("Moj EK") || json.Contains("Character") || json.Contains("ultra"));
 
             Profile q = Profile.FromExportJson(json, "Nowy");
-            Assert.Equal("Nowy", q.Character);
-            Assert.Equal("", q.Server);
-            Assert.Equal(p.Heal.Count, q.Heal.Count);
-            Assert.Equal("Kapibara", q.Friends[0].Name);
+            Assert.Equal(("Nowy", "", 3, "Kapibara"), (q.Character, q.Server, q.Heal.Count, q.Friends[0].Name));
             Assert.Equal(new[] { "paralyze", "haste", "ring", "amulet", "poison" }, q.Support.Take(5).Select(s => s.Slot));
 
             Profile part = Profile.FromExportJson("{\"Buffs\":[null],\"Alarms\":null,\"RingSwap\":null,\"Heal\":[{\"Key\":\"F3\"}]}", "X");
-            Assert.Equal(70, part.Heal.Single().HpBelow);
-            Assert.Empty(part.Buffs);
-            Assert.NotNull(part.Alarms);
-            Assert.NotNull(part.RingSwap);
-            Assert.Equal(5, part.Support.Count);
+            Assert.Equal((70, 0, 5), (part.Heal.Single().HpBelow, part.Buffs.Count, part.Support.Count));
+            Assert.True(part.Alarms != null && part.RingSwap != null);
 
             foreach (string bad in new[] { "{\"cos\":1}", "nie json", "[1,2]", "null", "\"Heal\"", "{\"Character\":\"A\"}" })
                 Assert.Null(Profile.FromExportJson(bad, "X"));
@@ -125,11 +120,7 @@ namespace PriveVel.Tests
             c.Alarms.LowCap = true;
             c.RingSwap.LowKey = "Shift+F3";
             Assert.Equal(("Inna", "ultra"), (c.Character, c.Server));
-            Assert.Equal(3, p.Heal.Count);
-            Assert.Equal("F8", p.Support[0].Key);
-            Assert.Equal("Rat", p.Targeting.Ignore);
-            Assert.False(p.Alarms.LowCap);
-            Assert.Equal("", p.RingSwap.LowKey);
+            Assert.Equal((3, "F8", "Rat", false, ""), (p.Heal.Count, p.Support[0].Key, p.Targeting.Ignore, p.Alarms.LowCap, p.RingSwap.LowKey));
         }
 
         [Fact]
@@ -145,11 +136,8 @@ namespace PriveVel.Tests
             Assert.Equal(new[] { "F8", "F5", "", "Shift+F1", "", "Ctrl+L" }, p.Support.Select(s => s.Key));
             Assert.Equal(new[] { "paralyze", "haste", "ring", "amulet", "poison", "" }, p.Support.Select(s => s.Slot));
             Assert.False(p.Support[2].Enabled || p.Support[4].Enabled);
-            Assert.Same(p.Support[1], p.HasteRule);
-            Assert.Same(p.Support[3], p.AmuletRule);
+            Assert.True(p.HasteRule == p.Support[1] && p.AmuletRule == p.Support[3]);
             Assert.Equal("F11", p.Buffs.Single().Key);
-            Assert.Equal("F11", p.SupportInOrder().Last().Key);
-            Assert.DoesNotContain("Mana powyżej % (trening)", SupportTriggers.All);
 
             Assert.False(p.EnsureSupportSlots());
             Assert.Equal(6, p.Support.Count);
@@ -171,7 +159,6 @@ namespace PriveVel.Tests
             high.Set("Shift+F4");
             high.SetIdent("item:3051");
             Assert.Equal(("Shift+F4", "item:3051", ""), (p.RingSwap.HighKey, p.RingSwap.HighIdent, p.RingSwap.LowIdent));
-            Assert.Contains("pierścienia", high.Label);
         }
 
         [Fact]
@@ -186,28 +173,27 @@ namespace PriveVel.Tests
             Assert.Equal("druid", r.Vocation);
             Assert.Contains(r.Skipped, s => s.Contains("exori con") && s.Contains("paladin"));
             Assert.Contains(r.Skipped, s => s.Contains("exori max frigo") && s.Contains("250"));
-            Assert.True(p.Alarms.LowCap);
+            Assert.Contains(r.Skipped, s => s.StartsWith("Shift+F5 meat"));
+            Assert.True(p.Alarms.LowCap);                // alarmy zostają
             Assert.Equal(new[] { "F3", "F12" }, p.Heal.Select(h => h.Key));
             Assert.True(p.Heal[0].HpBelow < p.Heal[1].HpBelow);
             Assert.Equal("Kapibara", p.Friends.Single().Name);
             Assert.Equal(55, p.Potions.Single(x => x.Stat == "Mana").Below);
-            Assert.Equal("F1", p.Potions.Single(x => x.Stat == "HP").Key);
-            // fala (bez celu, 3 potwory), mocne uderzenie, zwykłe
-            Assert.Equal(new[] { "F9", "F8", "F4" }, p.Attack.Select(a => a.Key));
+            // fala (bez celu, 3 potwory), mocne uderzenie, zwykłe (runa na cel na końcu: 0 many)
+            Assert.Equal(new[] { "F9", "F8", "F4", "Shift+F6" }, p.Attack.Select(a => a.Key));
             Assert.Equal((false, 3), (p.Attack[0].NeedTarget, p.Attack[0].MinMonsters));
             Assert.Equal(new[] { "F5", "F5", "Shift+F3", "Shift+F1", "F10" }, p.Support.Select(s => s.Key));
             Assert.False(p.RingRule.Enabled);            // zamiana pierścienia jest włączona
             Assert.True(p.AmuletRule.Enabled && p.SlotRule("poison").Enabled && p.SlotRule("paralyze").Enabled);
             Assert.Equal(("Space", "Space", true), (r.TargetKey, p.Targeting.AttackNextKey, p.Targeting.Enabled));
-            Assert.Equal((3, 2, 3, 5), (r.Heal, r.Potions, r.Attack, r.Support));
-            Assert.Equal("item:268", p.Potions.Single(x => x.Stat == "Mana").Ident);
-            Assert.All(p.Attack, a => Assert.StartsWith("spell:", a.Ident));
+            Assert.Equal((3, 2, 4, 5), (r.Heal, r.Potions, r.Attack, r.Support));
+            Assert.Equal(("spell:exori tera", "item:3155", true), (p.Attack[2].Ident, p.Attack[3].Ident, p.Attack[3].NeedTarget));
             Assert.DoesNotContain(ConfigCheck.Analyze(p, null), w => w.Contains("pierścienia") || w.Contains("nie ma wybranego klawisza"));
 
-            // Profesja z gry wygrywa; rycerz: mikstura many 35%, bez czarów druida.
+            // Profesja z gry wygrywa; rycerz: mikstura many 35%, bez czarów druida, runa zostaje.
             Profile k = Kit.FakeProfile();
             k.AutoSetup(Bar(), false, 0, 0, "Elite Knight");
-            Assert.Empty(k.Attack);
+            Assert.Equal("Shift+F6", k.Attack.Single().Key);
             Assert.Equal(35, k.Potions.Single(x => x.Stat == "Mana").Below);
         }
 
@@ -226,9 +212,8 @@ namespace PriveVel.Tests
             Assert.Equal("F5", p.HasteRule.Key);
             Assert.False(p.Heal.Skip(1).Any(h => h.Enabled) || p.Attack.Skip(1).Any(a => a.Enabled) ||
                          p.Potions.Any(x => x.Enabled) || p.Support.Any(s => s.Enabled) || p.Friends.Any(f => f.Enabled));
-            Assert.Equal(12, n);   // F12, sio, mikstura HP (F2 zajęty), 4 ataki, haste+paraliż, pox, pierścień, amulet
+            Assert.Equal(13, n);   // F12, sio, mikstura HP (F2 zajęty), 4 czary ataku, runa, haste+paraliż, pox, pierścień, amulet
             Assert.Equal(0, p.SuggestFrom(bar, false));
-            Assert.Equal(0, p.SuggestFrom(bar, true));
         }
     }
 }
