@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+using Keys = System.Windows.Forms.Keys;
+
+namespace PriveVel.Tests
+{
+    public class HotkeysTests
+    {
+        private static readonly string File1 = Path.Combine(Path.GetDirectoryName(new Uri(typeof(HotkeysTests).Assembly.CodeBase).LocalPath), "data", "clientoptions.json");
+
+        private static ClientHotkeys Load()
+        {
+            var h = ClientHotkeys.Load(File1, out string err);
+            Assert.True(h != null, err);
+            return h;
+        }
+
+        [Fact]
+        public void LoadResolvesEveryKeyOfTheCurrentSet()
+        {
+            var h = Load();
+            Assert.Equal("Druid", h.SetName);
+            Assert.True(h.ChatModeOn);
+            Assert.Equal(File.GetLastWriteTimeUtc(File1), h.FileTime);
+
+            var potion = h.Resolve(" f2 ", false);                       // przez przycisk 1.2 paska akcji
+            Assert.Equal((ActionKind.Potion, 268, "UseOnYourself"), (potion.Kind, potion.ItemId, potion.UseType));
+            Assert.EndsWith(" (na siebie)", potion.What);
+            Assert.Equal("item:268", ClientHotkeys.IdentOf(potion));
+            Assert.EndsWith(" (na cel)", h.Resolve("Ctrl+Shift+F3", false).What);
+            Assert.Equal(ActionKind.Text, h.Resolve("F6", false).Kind);
+            Assert.Equal("SelectUseTarget", h.Resolve("F4", false).UseType);
+
+            // ten sam klawisz, inne tabele czatu
+            Assert.Equal(3081, h.EquipItem("Shift+F1", false));
+            Assert.Equal(3048, h.EquipItem("shift+f1", true));
+            Assert.Equal(0, h.EquipItem("F2", false));
+            Assert.Equal(7876, h.Resolve("F1", true).ItemId);
+            Assert.Equal("F1", h.KeyForIdent("item:7876", true));
+            Assert.Equal("Ctrl+Shift+F3", h.KeyForIdent("item:7876", false));
+
+            Assert.Equal("Ctrl+Space", h.KeyForAction("AttackNextTarget", false));
+            Assert.Null(h.KeyForAction("AttackNextTarget", true));
+            Assert.True(h.Find("Ctrl+Space", false).Selectable);
+            Assert.False(h.Find("Shift+F12", false).Selectable);
+            Assert.Equal(ActionKind.Movement, h.Find("W", false).Kind);
+
+            // pusty przycisk: klawisz jest w tabeli, ale nic nie odpala i nie trafia na listy
+            Assert.NotNull(h.Find("F5", false));
+            Assert.Null(h.Resolve("F5", false));
+            Assert.False(h.Find("F5", false).Selectable);
+            Assert.Equal(0, h.KnownCooldownMs("F5", false));
+            Assert.Equal("", ClientHotkeys.IdentOf(h.Find("F5", false)));
+        }
+
+        [Fact]
+        public void MissingBrokenOrSetlessFileGivesNullAndError()
+        {
+            Assert.Null(ClientHotkeys.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"), out string e1));
+            Assert.Contains("Nie znaleziono", e1);
+            string bad = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(bad, "{ nie json");
+                Assert.Null(ClientHotkeys.Load(bad, out string e2));
+                Assert.Contains("Nie udało się odczytać", e2);
+                File.WriteAllText(bad, "{\"hotkeyOptions\":{\"currentHotkeySetName\":\"X\",\"hotkeySets\":{\"Y\":{}}}}");
+                Assert.Null(ClientHotkeys.Load(bad, out string e3));
+                Assert.Contains("„X”", e3);
+            }
+            finally { File.Delete(bad); }
+        }
+
+        [Fact]
+        public void LiveBarReplacesMappedKeysAndKeepsBlocks()
+        {
+            var file = Load();
+            var live = file.WithLive(new List<ActionButtonLive>
+            {
+                new ActionButtonLive { Bar = 1, Button = 5, Kind = 2, ItemId = 3155, UseCode = 2 },   // pusty w pliku
+                new ActionButtonLive { Bar = 1, Button = 2, Kind = 3, Text = "hej" },
+                new ActionButtonLive { Bar = 2, Button = 1, Kind = 3, Text = "nikt tego nie mapuje" },
+            });
+
+            var f5 = live.Resolve("F5", true);
+            Assert.True(f5.Live && f5.Selectable);
+            Assert.Equal((3155, "UseOnTarget"), (f5.ItemId, f5.UseType));
+            Assert.Equal(ActionKind.Text, live.Resolve("F2", false).Kind);
+            Assert.Equal(2, live.LiveButtons);                        // F5 (oba tryby) i F2
+            Assert.False(live.Find("Shift+F1", false).Live);
+            Assert.True(live.IsForbiddenKey("W") && live.IsForbiddenKey("Ctrl+W"));
+
+            // plik zostaje bez zmian
+            Assert.Null(file.Resolve("F5", true));
+            Assert.Equal(268, file.Resolve("F2", false).ItemId);
+            Assert.Equal(0, file.LiveButtons);
+        }
+
+        [Fact]
+        public void ForbiddenAndKnownKeys()
+        {
+            var h = Load();
+            foreach (var k in new[] { " w", "Shift+F12", "Ctrl+W", "Alt+F4", "Shift+Alt+F4", "Ctrl+L", "Up", "Num+8" })
+                Assert.True(h.IsForbiddenKey(k), k);
+            foreach (var k in new[] { "F1", "Ctrl+Space", "Num+5", "F13" })
+                Assert.False(h.IsForbiddenKey(k), k);
+
+            Assert.True(h.IsKnownKey("ctrl+w"));                       // tylko w tabeli czatu
+            Assert.True(h.IsKnownKey("Shift+Ctrl+F3"));                // modyfikatory w innej kolejności
+            Assert.False(h.IsKnownKey("F13"));
+            Assert.False(h.IsKnownKey(""));
+        }
+
+        [Fact]
+        public void ParsesClientKeyNames()
+        {
+            var k = KeyStroke.Parse(" shift+CTRL+f1 ");
+            Assert.Equal((Keys.F1, true, true, false), (k.Vk, k.Ctrl, k.Shift, k.Alt));
+            var names = new Dictionary<string, Keys>
+            {
+                { "F12", Keys.F12 }, { "q", Keys.Q }, { "7", Keys.D7 }, { "Space", Keys.Space }, { "Enter", Keys.Return },
+                { "Escape", Keys.Escape }, { "Left", Keys.Left }, { "[", Keys.OemOpenBrackets }, { "]", Keys.OemCloseBrackets },
+                { "Num+0", Keys.NumPad0 }, { "Num+9", Keys.NumPad9 }, { "Alt++", Keys.Oemplus },
+            };
+            foreach (var n in names) Assert.Equal(n.Value, KeyStroke.Parse(n.Key).Vk);
+            Assert.True(KeyStroke.Parse("Num+Enter").Extended && KeyStroke.Parse("Num+Enter").Vk == Keys.Return);
+            Assert.False(KeyStroke.Parse("Enter").Extended);
+            foreach (var bad in new[] { "", null, "Ctrl+", "Foo", "F0", "Num+X" })
+                Assert.False(KeyStroke.Parse(bad).IsValid, bad ?? "null");
+
+            Assert.True(KeyStroke.Parse("Down").IsArrowOrNumpadMove && KeyStroke.Parse("Ctrl+Num+1").IsArrowOrNumpadMove);
+            Assert.False(KeyStroke.Parse("Num+5").IsArrowOrNumpadMove || KeyStroke.Parse("W").IsArrowOrNumpadMove);
+
+            Assert.True(KeyStroke.Parse("Ctrl+Alt+Shift+F4").IsHardBlocked && KeyStroke.Parse("Ctrl+Shift+L").IsHardBlocked);
+            Assert.False(KeyStroke.Parse("Shift+F4").IsHardBlocked || KeyStroke.Parse("L").IsHardBlocked || KeyStroke.Parse("Alt+L").IsHardBlocked);
+
+            foreach (var t in new[] { "R", "Shift+R", "1", "Space", "]", "Num+3" }) Assert.True(KeyStroke.Parse(t).TypesText, t);
+            foreach (var t in new[] { "F1", "Ctrl+R", "Alt+1", "Enter", "Up" }) Assert.False(KeyStroke.Parse(t).TypesText, t);
+        }
+
+        [Fact]
+        public void KeyListOrder()
+        {
+            var sorted = new[] { "Ctrl+F1", "F10", "A", "F2", "Shift+F1", "F1", "]", "Shift+A" }
+                .OrderBy(KeyOrder.KeySort, StringComparer.Ordinal);
+            Assert.Equal("F1,F2,F10,A,],Shift+F1,Shift+A,Ctrl+F1", string.Join(",", sorted));
+            Assert.True(KeyOrder.Group(ActionKind.HealSpell) < KeyOrder.Group(ActionKind.Potion) &&
+                        KeyOrder.Group(ActionKind.AttackSpell) < KeyOrder.Group(ActionKind.Text));
+        }
+    }
+}
