@@ -32,15 +32,15 @@ namespace PriveVel
         /// <summary>Whether a rule may pick this action (not forbidden, not an empty bar button).</summary>
         public bool Selectable { get { return !IsForbidden && !Empty; } }
 
-        private string _strokeOf;
-        private KeyStroke _stroke;
+        private Tuple<string, KeyStroke> _stroke;   // klawisz i jego rozbiór (jeden obiekt: czytają dwa wątki)
         /// <summary>The parsed Key, kept until Key changes.</summary>
         internal KeyStroke Stroke
         {
             get
             {
-                if (_stroke == null || _strokeOf != Key) { _strokeOf = Key; _stroke = KeyStroke.Parse(Key); }
-                return _stroke;
+                var s = _stroke;
+                if (s == null || s.Item1 != Key) _stroke = s = Tuple.Create(Key, KeyStroke.Parse(Key));
+                return s.Item2;
             }
         }
 
