@@ -57,6 +57,33 @@ namespace PriveVel.Tests
         }
 
         [Fact]
+        public void SpellsGetKindCooldownAndFollowTheLiveBar()
+        {
+            var h = Load();
+            var vita = h.Resolve("F1", false);                            // tekst „exura vita” na przycisku 1.1
+            Assert.Equal((ActionKind.HealSpell, "exura vita"), (vita.Kind, vita.SpellWords));
+            Assert.True(vita.SuggestedCooldown > 0);
+            Assert.Equal(vita.SuggestedCooldown, h.KnownCooldownMs("f1", false));
+            Assert.Equal("F1", h.KeyForIdent("spell:exura vita", false));
+
+            var live = h.WithLive(new List<ActionButtonLive> { new ActionButtonLive { Bar = 1, Button = 1, Kind = 1, SpellId = 2 } });
+            Assert.Equal("spell:exura gran", ClientHotkeys.IdentOf(live.Resolve("F1", false)));
+            Assert.Null(live.KeyForIdent("spell:exura vita", false));
+        }
+
+        [Fact]
+        public void SettingsCheckWarnsFromTheLoadedKeys()
+        {
+            var p = new Profile { ChatMode = "off" };
+            p.Attack.Add(new AttackRule { Key = "F4" });
+            p.Heal.Add(new HealRule { Key = "F13", HpBelow = 50 });
+            var w = ConfigCheck.Analyze(p, Load());
+            Assert.Contains(w, x => x.Contains("F4") && x.Contains("Use on target"));      // SelectUseTarget
+            Assert.Contains(w, x => x.Contains("F4") && x.Contains("WYŁĄCZONYM"));         // klient ma czat włączony
+            Assert.Contains(w, x => x.Contains("F13") && x.Contains("nie ma w skrótach"));
+        }
+
+        [Fact]
         public void MissingBrokenOrSetlessFileGivesNullAndError()
         {
             Assert.Null(ClientHotkeys.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"), out string e1));
