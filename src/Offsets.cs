@@ -8,7 +8,8 @@ namespace PriveVel
 {
     /// <summary>
     /// Położenie pól w obiektach klienta (TCreatureStorage, TPlayerData). Wartości domyślne w kodzie,
-    /// nadpisywane plikiem offsetów.
+    /// nadpisywane plikiem offsetów. The defaults of the layout beyond the target fields are a plain
+    /// placeholder layout, not read off a real client: set the real values in offsety.txt.
     /// </summary>
     public static class Offsets
     {
