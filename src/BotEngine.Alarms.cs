@@ -89,9 +89,9 @@ namespace PriveVel
             {
                 if (string.IsNullOrEmpty(c.Name)) continue;
                 if (c.Kind == CreatureKind.Player)
-                    raise("gracz:" + c.Name.ToLowerInvariant(), a.WatchPlayers && OnList(a.WatchPlayerNames, c.Name), "Na ekranie gracz z listy: " + c.Name);
+                    raise("gracz:" + c.Name.ToLowerInvariant(), a.WatchPlayers && Listed(a.WatchPlayerNames, c.Name), "Na ekranie gracz z listy: " + c.Name);
                 else if (c.Kind == CreatureKind.Monster)
-                    raise("potwór:" + c.Name.ToLowerInvariant(), a.WatchMonsters && OnList(a.WatchMonsterNames, c.Name), "Na ekranie potwór z listy: " + c.Name);
+                    raise("potwór:" + c.Name.ToLowerInvariant(), a.WatchMonsters && Listed(a.WatchMonsterNames, c.Name), "Na ekranie potwór z listy: " + c.Name);
             }
             _alarmOn.IntersectWith(now);
         }
@@ -104,11 +104,6 @@ namespace PriveVel
         {
             return p.Heal.Where(h => h != null && h.Enabled && !string.IsNullOrEmpty(h.Key) && h.HpBelow > 0)
                         .Select(h => h.HpBelow).DefaultIfEmpty(30).Min();
-        }
-
-        private static bool OnList(string list, string name)
-        {
-            return (list ?? "").Split(',').Any(x => string.Equals(x.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -236,7 +231,7 @@ namespace PriveVel
                     string t = l.TrimStart(), name, value;
                     return t.StartsWith(Offsets.OldCalibrationHeader, StringComparison.Ordinal) ||
                            t.StartsWith(Offsets.CalibrationHeader, StringComparison.Ordinal) ||
-                           (Offsets.Split(l, out name, out value) && (ours.Contains(name, StringComparer.OrdinalIgnoreCase) || name + "=" + value == Offsets.SwapMarker));
+                           (Offsets.Split(l, out name, out value) && (ours.Contains(name, StringComparer.OrdinalIgnoreCase) || Offsets.IsSwapMarker(l)));
                 });
                 lines.Add(Offsets.CalibrationHeader + " (" + Now().ToLocalTime().ToString("yyyy-MM-dd HH:mm") + ")");
                 lines.Add("TargetObj=" + Offsets.TargetObj);

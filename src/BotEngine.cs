@@ -250,7 +250,7 @@ namespace PriveVel
             if (hk == null || !hk.For(chatOn).Any()) return "brak skrótów klienta";
             KeyStroke k = KeyStroke.Parse(key);
             if (k == null || !k.IsValid) return "nieznany klawisz";
-            if (k.IsHardBlocked || k.IsArrowOrNumpadMove || hk.IsForbiddenKey(key)) return "klawisz zabroniony (chodzenie, wylogowanie, zamknięcie)";
+            if (hk.IsForbiddenKey(key)) return "klawisz zabroniony (chodzenie, wylogowanie, zamknięcie)";
             if (!hk.IsKnownKey(key)) return "klient nie ma takiego skrótu";
             if (ChatOpen && k.TypesText) return "czat otwarty, klawisz pisałby tekst";
             return null;

@@ -76,11 +76,7 @@ namespace PriveVel
                     return null;
                 }
 
-                try
-                {
-                    if (File.Exists(Offsets.DefaultFile)) Offsets.LoadOverrides(Offsets.DefaultFile);
-                }
-                catch (Exception ex) { Logger.Error("offsety.txt", ex); }
+                Offsets.LoadOverrides(Offsets.DefaultFile);
 
                 // Wskaźniki na obiekty gry muszą dać się odczytać, inaczej to inna wersja klienta.
                 var r = new GameReader(h, module);
@@ -290,8 +286,7 @@ namespace PriveVel
             Offsets.StorageFollowId = a;
             // Znacznik przełącza się: jest -> usuń, nie ma -> dopisz; ręczne linie zostają.
             List<string> lines = System.IO.File.Exists(offsetsFile) ? new List<string>(System.IO.File.ReadAllLines(offsetsFile)) : new List<string>();
-            string name, value;
-            int removed = lines.RemoveAll(l => Offsets.Split(l, out name, out value) && name + "=" + value == Offsets.SwapMarker);
+            int removed = lines.RemoveAll(Offsets.IsSwapMarker);
             if (removed == 0) lines.Add(Offsets.SwapMarker);
             System.IO.File.WriteAllLines(offsetsFile, lines);
         }

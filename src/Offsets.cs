@@ -89,7 +89,7 @@ namespace PriveVel
             foreach (string line in lines)
             {
                 string name, value;
-                if (!Split(line, out name, out value) || name + "=" + value == SwapMarker) continue;
+                if (!Split(line, out name, out value) || IsSwapMarker(line)) continue;
                 FieldInfo f = typeof(Offsets).GetField(name, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
                 int v;
                 if (f == null || f.FieldType != typeof(int) || f.IsLiteral || f.IsInitOnly) continue;
@@ -98,6 +98,13 @@ namespace PriveVel
                         : int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out v))
                     f.SetValue(null, v);
             }
+        }
+
+        /// <summary>Whether the line is the ZamianaCelFollow=1 marker.</summary>
+        internal static bool IsSwapMarker(string line)
+        {
+            string name, value;
+            return Split(line, out name, out value) && name + "=" + value == SwapMarker;
         }
 
         /// <summary>Splits a "Name=value # comment" line; false for comments, blanks and lines without '='.</summary>

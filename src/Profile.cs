@@ -289,7 +289,7 @@ namespace PriveVel
             Heal.Clear(); Potions.Clear(); Friends.Clear(); Attack.Clear(); Support.Clear(); Buffs.Clear();
             EnsureSupportSlots();
             AddFromBar(hk, chatOn, level, maxMana, r.Vocation, true, a => true, r);
-            r.TargetKey = hk.For(chatOn).FirstOrDefault(a => a != null && a.Action == "AttackNextTarget")?.Key;
+            r.TargetKey = hk.KeyForAction("AttackNextTarget", chatOn);
             Targeting.Enabled = r.TargetKey != null;
             Targeting.AttackNextKey = r.TargetKey ?? "";
             r.Heal = Heal.Count + Friends.Count;
