@@ -251,7 +251,9 @@ namespace PriveVel
             KeyStroke k = KeyStroke.Parse(key);
             if (k == null || !k.IsValid) return "nieznany klawisz";
             if (hk.IsForbiddenKey(key)) return "klawisz zabroniony (chodzenie, wylogowanie, zamknięcie)";
-            if (!hk.IsKnownKey(key)) return "klient nie ma takiego skrótu";
+            HotkeyAction a = hk.Find(key, chatOn);
+            if (a == null) return hk.IsKnownKey(key) ? "klawisz działa tylko w drugim trybie czatu" : "klient nie ma takiego skrótu";
+            if (a.UseType == "SelectUseTarget") return "wybór celu kursorem — ustaw w kliencie „Use on target” albo „Use on yourself”";
             if (ChatOpen && k.TypesText) return "czat otwarty, klawisz pisałby tekst";
             return null;
         }
@@ -505,7 +507,7 @@ namespace PriveVel
                 if (Refused(r.Key)) continue;
                 SpellInfo sp = SpellAt(r.Key);
                 int groupMs = sp != null && sp.GroupLockMs > 0 ? sp.GroupLockMs : 2000;
-                int ownMs = r.CooldownSec > 0 ? r.CooldownSec * 1000 : KnownMs(r.Key, sp);
+                int ownMs = Math.Max(r.CooldownSec * 1000, KnownMs(r.Key, sp));
                 if (Cast(r.Key, s, sp, GroupOf(sp) ?? "attack", groupMs, ownMs)) { CountAttack++; return; }
             }
         }

@@ -113,6 +113,12 @@ namespace PriveVel.Tests
             Assert.DoesNotContain("F12", Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0)), 4100));
             Assert.Equal("F12", Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0),
                                                  Kit.Mon(Dragon + 1, "Dragon", 0, 1), Kit.Mon(Dragon + 2, "Dragon", -1, -1)), 4100).FirstOrDefault());
+            // „+ Dodaj atak” (co 2 s) na exori max frigo (30 s): raz w 10 s
+            Profile d = SelfTest.FakeProfileBase();
+            d.ChatMode = "off";
+            d.Attack.Add(new AttackRule { Key = "Ctrl+F1" });
+            Assert.Single(SelfTest.Cooldown(Kit.LoadClientOptions(), d, i => Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0)), 10000));
+
             Profile off = Kit.FakeProfile();
             off.RunAttack = false;
             Assert.Empty(Kit.Run(Kit.Snap(100, 100, PlayerStates.Haste, Dragon, Kit.Mon(Dragon, "Dragon", 1, 0)), 1000, off));

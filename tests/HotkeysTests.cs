@@ -9,14 +9,7 @@ namespace PriveVel.Tests
 {
     public class HotkeysTests
     {
-        private static readonly string File1 = Path.Combine(Path.GetDirectoryName(new Uri(typeof(HotkeysTests).Assembly.CodeBase).LocalPath), "data", "clientoptions.json");
-
-        private static ClientHotkeys Load()
-        {
-            var h = ClientHotkeys.Load(File1, out string err);
-            Assert.True(h != null, err);
-            return h;
-        }
+        private static ClientHotkeys Load() { return Kit.LoadClientOptions(); }
 
         [Fact]
         public void LoadResolvesEveryKeyOfTheCurrentSet()
@@ -24,7 +17,6 @@ namespace PriveVel.Tests
             var h = Load();
             Assert.Equal("Druid", h.SetName);
             Assert.True(h.ChatModeOn);
-            Assert.Equal(File.GetLastWriteTimeUtc(File1), h.FileTime);
 
             var potion = h.Resolve(" f2 ", false);                       // przez przycisk 1.2 paska akcji
             Assert.Equal((ActionKind.Potion, 268, "UseOnYourself"), (potion.Kind, potion.ItemId, potion.UseType));

@@ -19,6 +19,16 @@ namespace PriveVel.Tests
                 .First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(null, args);
         }
 
+        /// <summary>The hotkey set of tests/data/clientoptions.json, read by ClientHotkeys.Load.</summary>
+        public static readonly string ClientOptions = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(new System.Uri(typeof(Kit).Assembly.CodeBase).LocalPath), "data", "clientoptions.json");
+
+        public static ClientHotkeys LoadClientOptions()
+        {
+            ClientHotkeys h = ClientHotkeys.Load(ClientOptions, out string err);
+            Xunit.Assert.True(h != null, err);
+            return h;
+        }
+
         public static ClientHotkeys FakeHotkeys() { return (ClientHotkeys)Call("FakeHotkeys"); }
         public static Profile FakeProfile() { return (Profile)Call("FakeProfile"); }
         public static CreatureInfo Mon(uint id, string name, int dx, int dy) { return (CreatureInfo)Call("Mon", id, name, dx, dy); }
