@@ -1,45 +1,56 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Web.Script.Serialization;
 
 namespace PriveVel
 {
-    /// <summary>Leczenie czarem poniżej progu HP.</summary>
-    public sealed class HealRule
+    /// <summary>Włącznik i klawisz reguły; wiersze okna pokazują ich zmianę w miejscu (SyncRuleKeys, SuggestFrom).</summary>
+    public abstract class KeyedRule : INotifyPropertyChanged
     {
-        public bool Enabled { get; set; } = true;
-        public string Key { get; set; } = "";
+        private bool _enabled = true;
+        private string _key = "";
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private void Set<T>(ref T field, T value, string name)
+        {
+            if (Equals(field, value)) return;
+            field = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+
+        public bool Enabled { get { return _enabled; } set { Set(ref _enabled, value, nameof(Enabled)); } }
+        public string Key { get { return _key; } set { Set(ref _key, value, nameof(Key)); } }
+    }
+
+    /// <summary>Leczenie czarem poniżej progu HP.</summary>
+    public sealed class HealRule : KeyedRule
+    {
         public int HpBelow { get; set; } = 70;
         public string Ident { get; set; } = "";     // czar/przedmiot zapamiętany przy klawiszu
     }
 
     /// <summary>Mikstura HP albo many poniżej progu.</summary>
-    public sealed class PotionRule
+    public sealed class PotionRule : KeyedRule
     {
-        public bool Enabled { get; set; } = true;
-        public string Key { get; set; } = "";
         public string Stat { get; set; } = "HP";    // "HP" albo "Mana"
         public int Below { get; set; } = 50;
         public string Ident { get; set; } = "";
     }
 
     /// <summary>Leczenie przyjaciela (exura sio) poniżej jego progu HP.</summary>
-    public sealed class FriendHealRule
+    public sealed class FriendHealRule : KeyedRule
     {
-        public bool Enabled { get; set; } = true;
-        public string Key { get; set; } = "";
         public string Name { get; set; } = "";
         public int HpBelow { get; set; } = 60;
         public string Ident { get; set; } = "";
     }
 
     /// <summary>Czar ataku w rotacji.</summary>
-    public sealed class AttackRule
+    public sealed class AttackRule : KeyedRule
     {
-        public bool Enabled { get; set; } = true;
-        public string Key { get; set; } = "";
         public int CooldownSec { get; set; } = 2;
         public int MinMonsters { get; set; } = 1;
         public int Range { get; set; } = 1;
@@ -49,10 +60,8 @@ namespace PriveVel
     }
 
     /// <summary>Wsparcie: stały slot (paraliż, haste, pierścień, amulet, zatrucie) albo buff.</summary>
-    public sealed class SupportRule
+    public sealed class SupportRule : KeyedRule
     {
-        public bool Enabled { get; set; } = true;
-        public string Key { get; set; } = "";
         public string Trigger { get; set; } = "";
         public string Slot { get; set; } = "";
         public int Seconds { get; set; } = 1;

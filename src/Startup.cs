@@ -15,6 +15,7 @@ namespace PriveVel
             if (args.Contains("--selftest"))
             {
                 string report = SelfTest.Run();
+                Native.AttachConsole(-1);   // WinExe nie ma własnej konsoli: raport idzie do cmd/PowerShell albo do przekierowania
                 Console.Write(report);
                 return report.TrimEnd().EndsWith("WSZYSTKO OK") ? 0 : 1;
             }

@@ -162,9 +162,10 @@ namespace PriveVel.Tests
         }
     
         [Theory]
-        [InlineData(0, 0x30, false, "TCreatureStorage+0x30 (ID)")]
-        [InlineData(1, 0x58, true, "TPlayerData+0x58 (adres)")]
-        public void Calibration_FindsAdoptsAndSavesTheField(int obj, int offset, bool isPtr, string field)
+        [InlineData(0, 0x30, false, "TCreatureStorage+0x30 (ID)", true)]
+        [InlineData(1, 0x58, true, "TPlayerData+0x58 (adres)", true)]
+        [InlineData(0, 0x30, false, "TCreatureStorage+0x30 (ID)", false)]
+        public void Calibration_FindsAdoptsAndSavesTheField(int obj, int offset, bool isPtr, string field, bool adopts)
         {
             int attack = Offsets.StorageAttackId, tobj = Offsets.TargetObj, ptr = Offsets.TargetIsPtr;
             string f = Path.Combine(Path.GetTempPath(), "privevel_cal_" + Guid.NewGuid().ToString("N") + ".txt");
@@ -174,7 +175,9 @@ namespace PriveVel.Tests
                 CreatureInfo[] mons = { Kit.Mon(0x50000001, "Dragon", 1, 0), Kit.Mon(0x50000002, "Dragon", 0, 1), Kit.Mon(0x50000003, "Dragon", -1, 0) };
                 for (int i = 0; i < 3; i++) mons[i].Address = 0x7000000UL + (ulong)i * 0x1000UL;
                 int cur = -1, after = 0;
-                BotEngine e = new BotEngine { OffsetsFile = f, CalibrationAdopts = true };
+                BotEngine e = new BotEngine { OffsetsFile = f, CalibrationAdopts = adopts };
+                List<string> log = new List<string>();
+                e.Log += log.Add;
                 e.Now = () => _t;
                 // Attack Next moves the fake target to the next monster.
                 e.SendKey = (c, k) =>
@@ -199,6 +202,14 @@ namespace PriveVel.Tests
                     _t = _t.AddMilliseconds(40);
                 }
                 Assert.Equal(field, e.CalibratedTargetField);
+                if (!adopts)
+                {
+                    // tak działa program: pole tylko w dzienniku, plik offsetów bez zmian
+                    Assert.Contains(log, x => x.StartsWith("Samokalibracja: cel widać w polu " + field + " (nieprzyjęte)"));
+                    Assert.Equal("CreatureHp=0xE8\n", File.ReadAllText(f));
+                    Assert.Equal(new[] { tobj, attack, ptr }, new[] { Offsets.TargetObj, Offsets.StorageAttackId, Offsets.TargetIsPtr });
+                    return;
+                }
                 Assert.True(after <= 1, after + " presses after calibration");
                 Assert.True(e.TargetFieldConfirmed);
                 Assert.Equal(new[] { obj, offset, isPtr ? 1 : 0 }, new[] { Offsets.TargetObj, Offsets.StorageAttackId, Offsets.TargetIsPtr });

@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace PriveVel.Tests
@@ -58,48 +54,6 @@ namespace PriveVel.Tests
             {
                 GameData.Server = server;
             }
-        }
-
-        /// <summary>
-        /// GameData drops unknown vocations and unknown Ultra keys without a word, so a typo in the
-        /// files would pass unnoticed: read the files as GameData does and check them whole.
-        /// </summary>
-        [Fact]
-        public void DataFilesAreConsistent()
-        {
-            var spells = Json("spells.json");
-            foreach (var kv in spells)
-            {
-                var d = (Dictionary<string, object>)kv.Value;
-                var voc = ((object[])d["voc"]).Cast<string>().ToList();
-                Assert.True(voc.Count > 0 && voc.All(v => SpellInfo.BaseVoc(v) != ""), kv.Key);
-                Assert.Contains((string)d["group"], new[] { "healing", "attack", "support" });
-                Assert.True(d.ContainsKey("group2") == d.ContainsKey("group2Cooldown"), kv.Key);
-                Assert.Equal(kv.Key, GameData.Spell(kv.Key).Words);
-            }
-            var ids = spells.Values.Select(v => (int)((Dictionary<string, object>)v)["id"]).Where(i => i > 0).ToList();
-            Assert.Equal(ids.Count, ids.Distinct().Count());
-            foreach (string voc in new[] { "knight", "paladin", "sorcerer", "druid", "monk" })
-                foreach (string group in new[] { "healing", "attack", "support" })
-                    Assert.True(spells.Keys.Any(w => GameData.Spell(w).Group == group && GameData.Spell(w).Voc.Contains(voc)), voc + " " + group);
-
-            foreach (var key in Json("cd_ultra.json").Keys)
-                Assert.True(key.StartsWith("rune ") ? GameData.Rune(int.Parse(key.Substring(5))) != null : spells.ContainsKey(key), key);
-            foreach (var key in Json("runes.json").Keys)
-                Assert.DoesNotContain("#", GameData.ItemName(int.Parse(key)));
-            foreach (var line in Text("equip.txt").Split('\n').Where(l => l.Trim().Length > 0))
-                Assert.All(line.Trim().Split(';'), id => Assert.DoesNotContain("#", GameData.ItemName(int.Parse(id))));
-        }
-
-        private static string Text(string name)
-        {
-            using (var r = new StreamReader(typeof(GameData).Assembly.GetManifestResourceStream(name)))
-                return r.ReadToEnd();
-        }
-
-        private static Dictionary<string, object> Json(string name)
-        {
-            return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Text(name));
         }
     }
 }

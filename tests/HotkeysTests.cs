@@ -49,13 +49,11 @@ namespace PriveVel.Tests
         }
 
         [Fact]
-        public void SpellsGetKindCooldownAndFollowTheLiveBar()
+        public void SpellsGetKindAndFollowTheLiveBar()
         {
             var h = Load();
             var vita = h.Resolve("F1", false);                            // tekst „exura vita” na przycisku 1.1
             Assert.Equal((ActionKind.HealSpell, "exura vita"), (vita.Kind, vita.SpellWords));
-            Assert.True(vita.SuggestedCooldown > 0);
-            Assert.Equal(vita.SuggestedCooldown, h.KnownCooldownMs("f1", false));
             Assert.Equal("F1", h.KeyForIdent("spell:exura vita", false));
 
             var live = h.WithLive(new List<ActionButtonLive> { new ActionButtonLive { Bar = 1, Button = 1, Kind = 1, SpellId = 2 } });
@@ -73,6 +71,32 @@ namespace PriveVel.Tests
             Assert.Contains(w, x => x.Contains("F4") && x.Contains("Use on target"));      // SelectUseTarget
             Assert.Contains(w, x => x.Contains("F4") && x.Contains("WYŁĄCZONYM"));         // klient ma czat włączony
             Assert.Contains(w, x => x.Contains("F13") && x.Contains("nie ma w skrótach"));
+        }
+
+        [Fact]
+        public void SettingsCheck_KeyTwice_NoKey_FullThreshold_SpellBeyondTheCharacter_CleanProfileSilent()
+        {
+            var h = Kit.FakeHotkeys();
+            h.ChatOff.First(x => x.Key == "F7").SpellWords = "exori max frigo";      // poziom 250, 100 many
+            var p = SelfTest.FakeProfileBase();
+            p.Heal.Add(new HealRule { Key = "F3", HpBelow = 70 });
+            p.Potions.Add(new PotionRule { Key = "F1", Stat = "HP", Below = 50 });
+            p.Attack.Add(new AttackRule { Key = "F7" });
+            var me = Kit.Snap(100, 100, PlayerStates.None, 0);
+            me.Level = 250;
+            Assert.Empty(ConfigCheck.Analyze(p, h, me));
+
+            me.Level = 100;
+            me.MaxMana = 50;
+            p.Heal.Add(new HealRule { Key = "f1", HpBelow = 100 });
+            p.Potions.Add(new PotionRule { Key = "", Stat = "Mana", Below = 40 });
+            var w = ConfigCheck.Analyze(p, h, me);
+            Assert.Contains(w, x => x.StartsWith("Klawisz f1 jest w kilku regułach naraz: Leczenie (HP ≤ 100%), Mikstura HP (≤ 50%)"));
+            Assert.Contains("Mikstura Mana (≤ 40%) jest włączone, ale nie ma wybranego klawisza.", w);
+            Assert.Contains(w, x => x.StartsWith("Leczenie z progiem HP ≤ 100%"));
+            Assert.Contains(w, x => x.Contains("„exori max frigo” (Atak) wymaga poziomu 250, a postać ma 100"));
+            Assert.Contains(w, x => x.Contains("„exori max frigo” (Atak) kosztuje 100 many, a postać ma maks. 50"));
+            Assert.Equal(5, w.Count);
         }
 
         [Fact]

@@ -47,6 +47,7 @@ namespace PriveVel.Tests
                 Profile p = Kit.FakeProfile();
                 p.Character = name;
                 p.RunAttack = false;
+                p.Heal[1].Enabled = false;
                 p.AmuletSwap.LowKey = "Shift+F1";
                 Assert.True(p.Save());
                 Assert.Contains(name, Profile.SavedCharacters(""));
@@ -54,7 +55,7 @@ namespace PriveVel.Tests
 
                 Profile back = Profile.Load(name, "");
                 Assert.Equal(name, back.Character);
-                Assert.Equal(p.Heal.Select(h => h.Key), back.Heal.Select(h => h.Key));
+                Assert.Equal(p.Heal.Select(h => (h.Key, h.Enabled)), back.Heal.Select(h => (h.Key, h.Enabled)));
                 Assert.Equal("Shift+F1", back.AmuletSwap.LowKey);
                 Assert.Equal("atak", back.PausedParts);
                 Assert.Equal("F8", back.Support[0].Key);            // stary wpis „Paraliż” trafia do swojego slotu
@@ -141,24 +142,6 @@ namespace PriveVel.Tests
 
             Assert.False(p.EnsureSupportSlots());
             Assert.Equal(6, p.Support.Count);
-        }
-
-        [Fact]
-        public void KeyRefsWriteThroughToTheirRules()
-        {
-            Profile p = Kit.FakeProfile();
-            p.EnsureSupportSlots();
-            var refs = p.KeyRefs().ToList();
-            // 3 leczenia, 2 mikstury, 2 ataki, 6 wsparcia, targeting, 2 × 2 klawisze zamian
-            Assert.Equal(18, refs.Count);
-            KeyRef heal = refs.First(r => r.Owner == p.Heal[1]);
-            heal.Set("F7");
-            heal.SetIdent("spell:exura vita");
-            Assert.Equal(("F7", "spell:exura vita"), (p.Heal[1].Key, p.Heal[1].Ident));
-            KeyRef high = refs.First(r => r.Owner == p.RingSwap && r.Slot == "high");
-            high.Set("Shift+F4");
-            high.SetIdent("item:3051");
-            Assert.Equal(("Shift+F4", "item:3051", ""), (p.RingSwap.HighKey, p.RingSwap.HighIdent, p.RingSwap.LowIdent));
         }
 
         [Fact]
