@@ -1512,6 +1512,7 @@ namespace PriveVel
                 if (prof == null) return;             // odczyt nieudany
                 // Postać bez ustawień: od razu zaproponuj reguły z paska akcji.
                 int suggested = 0;
+                bool unsaved = false;
                 if (prof.IsEmpty && _hotkeys != null)
                 {
                     // This method's ChatOn property still reads the old profile at this point, so
@@ -1519,9 +1520,11 @@ namespace PriveVel
                     bool chatOn = prof.ChatMode == "on" || (prof.ChatMode == "auto" && _hotkeys.ChatModeOn);
                     suggested = prof.SuggestFrom(_hotkeys, chatOn);
                     // Podpowiedzi od razu na dysk, zanim profil trafi do silnika.
-                    if (suggested > 0) prof.Save();
+                    if (suggested > 0) unsaved = !prof.Save();
                 }
                 BindProfile(prof);
+                // Nieudany zapis podpowiedzi: pusta linia bazowa, więc timer zapisze je za 2 s.
+                if (unsaved) _savedJson = "";
                 _logQueue.Enqueue(DateTime.Now.ToString("HH:mm:ss  ") + "Profil postaci: " + currentChar +
                                   (currentSrv == "ultra" ? " (ULTRA)" : ""));
                 if (suggested > 0)
