@@ -285,10 +285,10 @@ namespace PriveVel
             Offsets.StorageAttackId = Offsets.StorageFollowId;
             Offsets.StorageFollowId = a;
             // Znacznik przełącza się: jest -> usuń, nie ma -> dopisz; ręczne linie zostają.
-            List<string> lines = System.IO.File.Exists(offsetsFile) ? new List<string>(System.IO.File.ReadAllLines(offsetsFile)) : new List<string>();
+            List<string> lines = File.Exists(offsetsFile) ? new List<string>(File.ReadAllLines(offsetsFile)) : new List<string>();
             int removed = lines.RemoveAll(Offsets.IsSwapMarker);
             if (removed == 0) lines.Add(Offsets.SwapMarker);
-            System.IO.File.WriteAllLines(offsetsFile, lines);
+            File.WriteAllLines(offsetsFile, lines);
         }
     }
 }

@@ -327,7 +327,7 @@ namespace PriveVel
     public sealed class KeyStroke
     {
         public bool Ctrl, Shift, Alt, Extended;
-        public System.Windows.Forms.Keys Vk;
+        public Keys Vk;
 
         public bool IsValid { get { return Vk != Keys.None; } }
 

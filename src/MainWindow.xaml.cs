@@ -176,19 +176,18 @@ namespace PriveVel
         private void EnsureTray()
         {
             if (_tray != null) return;
-            Forms.ContextMenuStrip menu;
             System.Drawing.Icon ic;
             using (var s = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Resources/icon.ico")).Stream)
                 ic = new System.Drawing.Icon(s);
-            menu = new Forms.ContextMenuStrip();
+            var menu = new Forms.ContextMenuStrip();
             menu.Items.Add("Pokaż PRIVEVEL", null, (s, e) => Dispatcher.Invoke(ShowFromTray));
-            _trayStart = new Forms.ToolStripMenuItem("START / STOP", null, (s, e) => Dispatcher.Invoke((Action)(() =>
+            _trayStart = new Forms.ToolStripMenuItem("START / STOP", null, (s, e) => Dispatcher.Invoke(() =>
             {
                 // This is the same rule as the pause key. A start request without a logged-in
                 // character is ignored silently, instead of showing a message box over a hidden
                 // window.
                 if (_engine.Enabled || (_engine.Last != null && _engine.Last.Valid)) ToggleBot();
-            })));
+            }));
             menu.Items.Add(_trayStart);
             menu.Items.Add(new Forms.ToolStripSeparator());
             menu.Items.Add("Zamknij PRIVEVEL", null, (s, e) => Dispatcher.Invoke(Close));
@@ -237,7 +236,7 @@ namespace PriveVel
             {
                 if (!System.IO.File.Exists(WindowFile)) return;
                 var w = new System.Web.Script.Serialization.JavaScriptSerializer()
-                    .Deserialize<WindowState2>(System.IO.File.ReadAllText(WindowFile));
+                    .Deserialize<SavedWindow>(System.IO.File.ReadAllText(WindowFile));
                 if (w == null) return;
                 // A stored size smaller than the window minimum is ignored, and XAML defaults
                 // apply.
@@ -281,7 +280,7 @@ namespace PriveVel
                 var rect = WindowState == WindowState.Normal
                     ? new Rect(Left, Top, Width, Height) : RestoreBounds;
                 var checkedTab = Nav.Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked == true);
-                var state = new WindowState2
+                var state = new SavedWindow
                 {
                     Left = rect.Left,
                     Top = rect.Top,
@@ -299,7 +298,7 @@ namespace PriveVel
             catch (Exception ex) { Logger.Error("okno.json", ex); }
         }
 
-        public class WindowState2
+        public class SavedWindow
         {
             public double Width { get; set; }
             public double Height { get; set; }
@@ -1226,10 +1225,10 @@ namespace PriveVel
             _shownEnabled = _engine.Enabled;
             StartText.Text = _engine.Enabled ? "STOP" : "START";
             StartIcon.Text = _engine.Enabled ? "■" : "▶";
-            StartBtn.Background = _engine.Enabled ? (Brush)StopFill : StartFill;
+            StartBtn.Background = _engine.Enabled ? StopFill : StartFill;
 
             var fg = _engine.Enabled
-                ? (Brush)Brushes.White
+                ? Brushes.White
                 : new SolidColorBrush(Color.FromRgb(0x2B, 0x1A, 0x05));   // #2b1a05 na złocie
             StartText.Foreground = fg;
             StartIcon.Foreground = fg;
@@ -1244,13 +1243,13 @@ namespace PriveVel
             // This is reset before the switch, so "brak" clears the "key in use" note in the
             // footer.
             _pauseKeyOk = true;
-            System.Windows.Forms.Keys k;
+            Forms.Keys k;
             switch (_profile.PauseKey)
             {
-                case "Pause": k = System.Windows.Forms.Keys.Pause; break;
-                case "Scroll": k = System.Windows.Forms.Keys.Scroll; break;
-                case "F12": k = System.Windows.Forms.Keys.F12; break;
-                case "Insert": k = System.Windows.Forms.Keys.Insert; break;
+                case "Pause": k = Forms.Keys.Pause; break;
+                case "Scroll": k = Forms.Keys.Scroll; break;
+                case "F12": k = Forms.Keys.F12; break;
+                case "Insert": k = Forms.Keys.Insert; break;
                 default: return;   // „brak" = brak skrótu klawiszowego
             }
             // MOD_NOREPEAT stops a held key from toggling the bot over and over. Registration
@@ -1357,7 +1356,7 @@ namespace PriveVel
             double pct = next > lvl ? Math.Max(0, Math.Min(1, (double)(s.Experience - lvl) / (next - lvl))) : 0;
             LevelScale.ScaleX = pct;
             // Example: 20 000 exp missing at 40 000 exp/h gives "za ~30 min".
-            string eta = perHour > 0 ? "  •  za ~" + FormatHours(((double)(next - s.Experience)) / perHour) : "";
+            string eta = perHour > 0 ? "  •  za ~" + FormatHours((next - s.Experience) / perHour) : "";
             LevelText.Text = "poziom " + (s.Level + 1) + ":  " + (pct * 100).ToString("0.0") +
                 "%   (brakuje " + Short(Math.Max(0, next - s.Experience)) + ")" + eta;
         }

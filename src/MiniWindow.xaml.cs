@@ -47,7 +47,7 @@ namespace PriveVel
             StartText.Text = enabled ? "■  STOP" : "▶  START";
             StartBtn.Background = enabled ? StopFill : StartFill;
             StartText.Foreground = enabled
-                ? (Brush)Brushes.White
+                ? Brushes.White
                 : new SolidColorBrush(Color.FromRgb(0x2B, 0x1A, 0x05));   // #2b1a05 na złocie
         }
 
