@@ -273,12 +273,12 @@ namespace PriveVel
             foreach (var kv in (Dictionary<string, object>)ser.DeserializeObject(Resource("cd_ultra.json")))
             {
                 var e = (Dictionary<string, object>)kv.Value;
-                object act, cdv, gcdv, gg2v;
+                object act, cdv, gcdv, g2cdv;
                 // Entries without "ultra": true are ignored.
                 if (e.TryGetValue("ultra", out act) && act is bool a && a)
                 {
-                    e.TryGetValue("cooldown", out cdv); e.TryGetValue("groupCooldown", out gcdv); e.TryGetValue("group2Cooldown", out gg2v);
-                    ultra[kv.Key] = new[] { Int(cdv), Int(gcdv), Int(gg2v) };
+                    e.TryGetValue("cooldown", out cdv); e.TryGetValue("groupCooldown", out gcdv); e.TryGetValue("group2Cooldown", out g2cdv);
+                    ultra[kv.Key] = new[] { Int(cdv), Int(gcdv), Int(g2cdv) };
                 }
             }
             _ultraCd = ultra;

@@ -50,7 +50,7 @@ namespace PriveVel
         /// Same result as FakeProfileBase. EnsureSupportSlots runs after clearing so the required
         /// support slots exist again.
         /// </summary>
-        private static Profile Empty2()
+        private static Profile EmptyProfile()
         {
             Profile pp = FakeProfile();
             pp.Heal.Clear(); pp.Potions.Clear(); pp.Support.Clear(); pp.Attack.Clear();
@@ -119,7 +119,7 @@ namespace PriveVel
             ClientWindow cw = new ClientWindow { Hwnd = (IntPtr)1 };
             ClientHotkeys hk = FakeHotkeys();
             p = p ?? FakeProfile();
-            for (int ms2 = 0; ms2 < ms; ms2 += 40)
+            for (int elapsed = 0; elapsed < ms; elapsed += 40)
             {
                 e.ActForTest(s, cw, hk, p);
                 t = t.AddMilliseconds(40);
@@ -402,8 +402,8 @@ namespace PriveVel
             // samokontrola pola celu
             {
                 BotEngine es = new BotEngine();
-                DateTime t21 = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
-                es.Now = () => t21;
+                DateTime ts = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+                es.Now = () => ts;
                 bool pressed = false;
                 es.SendKey = (c, k) => { pressed = true; return true; };
                 Profile ks = FakeProfile();
@@ -411,8 +411,8 @@ namespace PriveVel
                 foreach (PotionRule u in ks.Potions) u.Enabled = false;
                 ks.Support.Clear();
                 ks.Attack.Clear();
-                ClientWindow kv = new ClientWindow { Hwnd = (IntPtr)1 };
-                ClientHotkeys hkv = FakeHotkeys();
+                ClientWindow cwS = new ClientWindow { Hwnd = (IntPtr)1 };
+                ClientHotkeys hkS = FakeHotkeys();
                 CreatureInfo mon = Mon(0x50000001, "Dragon", 2, 1);
                 // Each round ticks until the engine presses a key (at most 20 × 100 ms). It then
                 // shows the monster only in the follow field, then jumps 2 s. At most four rounds
@@ -422,18 +422,18 @@ namespace PriveVel
                     pressed = false;
                     for (int step = 0; step < 20 && !pressed; step++)
                     {
-                        es.ActForTest(Snap(100, 100, PlayerStates.Haste, 0, mon), kv, hkv, ks);
-                        t21 = t21.AddMilliseconds(100);
+                        es.ActForTest(Snap(100, 100, PlayerStates.Haste, 0, mon), cwS, hkS, ks);
+                        ts = ts.AddMilliseconds(100);
                     }
                     Snapshot follow = Snap(100, 100, PlayerStates.Haste, 0, mon);
                     follow.FollowId = mon.Id;
-                    es.ActForTest(follow, kv, hkv, ks);
-                    t21 = t21.AddSeconds(2);
+                    es.ActForTest(follow, cwS, hkS, ks);
+                    ts = ts.AddSeconds(2);
                 }
                 Check("samokontrola: cel w polu follow -> od 1.3.3 BEZ automatycznej zamiany pol (tylko dziennik)", !es.TargetFieldSwapRequested, "");
                 BotEngine ok = new BotEngine();
-                DateTime t22 = t21;
-                ok.Now = () => t22;
+                DateTime tOk = ts;
+                ok.Now = () => tOk;
                 ok.SendKey = (c, k) => true;
                 // Here the monster appears in the attack field after each round of six ticks. The
                 // engine should mark the field as confirmed and request no swap.
@@ -441,11 +441,11 @@ namespace PriveVel
                 {
                     for (int step = 0; step < 6; step++)
                     {
-                        ok.ActForTest(Snap(100, 100, PlayerStates.Haste, 0, mon), kv, hkv, ks);
-                        t22 = t22.AddMilliseconds(100);
+                        ok.ActForTest(Snap(100, 100, PlayerStates.Haste, 0, mon), cwS, hkS, ks);
+                        tOk = tOk.AddMilliseconds(100);
                     }
-                    ok.ActForTest(Snap(100, 100, PlayerStates.Haste, mon.Id, mon), kv, hkv, ks);
-                    t22 = t22.AddSeconds(2);
+                    ok.ActForTest(Snap(100, 100, PlayerStates.Haste, mon.Id, mon), cwS, hkS, ks);
+                    tOk = tOk.AddSeconds(2);
                 }
                 Check("samokontrola: cel w polu celu -> potwierdzone, bez zamiany", ok.TargetFieldConfirmed && !ok.TargetFieldSwapRequested, "");
             }
@@ -1002,7 +1002,7 @@ namespace PriveVel
                 ClientHotkeys hSync1 = FakeHotkeys();
                 hSync1.ChatOff.First(x => x.Key == "F3").SpellWords = "exura vita";
                 hSync1.ChatOff.First(x => x.Key == "F5").SpellWords = "exura gran";
-                Profile pSync = Empty2();
+                Profile pSync = EmptyProfile();
                 pSync.Heal.Add(new HealRule { Key = "F3", HpBelow = 50 });
                 // The same dictionary must be passed to every SyncRuleKeys call. It carries what
                 // each rule remembered from the previous sync, and without it the
@@ -1054,7 +1054,7 @@ namespace PriveVel
                 SetKey("F10", ActionKind.AttackSpell, "exori max frigo");
                 SetKey("F11", ActionKind.AttackSpell, "exevo frigo hur");
                 SetKey("F12", ActionKind.HealSpell, "exura");
-                Profile pAuto = Empty2();
+                Profile pAuto = EmptyProfile();
                 // The last argument is the remembered vocation. An empty string lets AutoSetup
                 // detect it from the bar, while "sorcerer" below must win over detection.
                 Profile.AutoResult auto = pAuto.AutoSetup(hAuto, false, 100, 1260, "");
@@ -1074,7 +1074,7 @@ namespace PriveVel
                       pAuto.Attack.ToList().FindIndex(x => x.Key == "F8") < pAuto.Attack.ToList().FindIndex(x => x.Key == "F4"), "");
                 Check("auto: haste i paraliz na utani gran hur, targeting na Spacji", pAuto.HasteRule.Key == "F5" && pAuto.HasteRule.Enabled &&
                       pAuto.SlotRule("paralyze").Key == "F5" && pAuto.Targeting.Enabled && pAuto.Targeting.AttackNextKey == "Space", "");
-                Profile pSorc = Empty2();
+                Profile pSorc = EmptyProfile();
                 Profile.AutoResult sorc = pSorc.AutoSetup(hAuto, false, 100, 1260, "sorcerer");
                 Check("auto: profesja z pamieci (sorcerer) ma pierwszenstwo - czary druida pominiete", sorc.Vocation == "sorcerer" &&
                       !pSorc.Attack.Any(x => x.Key == "F8" || x.Key == "F11") && pSorc.Attack.Any(x => x.Key == "F4"),
